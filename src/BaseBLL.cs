@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using SqlTransaction = System.Data.Common.DbTransaction;
 using System.Linq;
 
 

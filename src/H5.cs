@@ -50,7 +50,7 @@ namespace NewMem.BLL
                     _level = level.Level;
                 }
                 
-                var memberInDB = _memberInfo.Id > 0 ? DALFactory<Member>.Instance.FindByPrimaryKey(_memberInfo.Id.ToString()) : null;
+                var memberInDB = _memberInfo.Id > 0 ? DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(_memberInfo.Id.ToString()) : null;
                 
                 if (memberInDB != null)
                 {
@@ -418,7 +418,7 @@ namespace NewMem.BLL
                 SearchCondition cons = new SearchCondition();
                 cons.AddCondition("OpenId", openId, OperateType.Equal);
                 cons.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
-                MemberInfo info = DALFactory<Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
+                MemberInfo info = DALFactory<NewMem.DAL.Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
                 if (info == null)
                 {
                     return Commons.ShowMessage(StatusEnum.DbOptError, "未找到会员信息");
@@ -508,7 +508,7 @@ namespace NewMem.BLL
                 SearchCondition cons = new SearchCondition();
                 cons.AddCondition("OpenId", openId, OperateType.Equal);
                 cons.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
-                MemberInfo info = DALFactory<Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
+                MemberInfo info = DALFactory<NewMem.DAL.Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
                 if (info == null)
                 {
                     return Commons.ShowMessage(StatusEnum.DbOptError, "未找到会员信息");
@@ -585,7 +585,7 @@ namespace NewMem.BLL
                     return Commons.ShowMessage(StatusEnum.ParaError, "该用户已经绑定过手机号");
                 }
 
-                var VipMemDAL = DALFactory<Member>.Instance;
+                var VipMemDAL = DALFactory<NewMem.DAL.Member>.Instance;
                 SearchCondition cons = new SearchCondition();
                 cons.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
                 cons.AddCondition("OpenId", _memberInfo.OpenId, OperateType.Equal);
@@ -701,7 +701,7 @@ namespace NewMem.BLL
                 {
 
 
-                    var VipMemDAL = DALFactory<Member>.Instance;
+                    var VipMemDAL = DALFactory<NewMem.DAL.Member>.Instance;
                     SearchCondition cons = new SearchCondition();
                     cons.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
                     cons.AddCondition("OpenId", _memberInfo.OpenId, OperateType.Equal);
@@ -932,7 +932,7 @@ namespace NewMem.BLL
                 SearchCondition cons = new SearchCondition();
                 cons.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
                 cons.AddCondition("OpenId", openId, OperateType.Equal);
-                MemberInfo mem = DALFactory<Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
+                MemberInfo mem = DALFactory<NewMem.DAL.Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
                 if (mem != null)
                 {
                     int gender = jsonPara.GetValueExt<int>("Gender", 0);
@@ -945,7 +945,7 @@ namespace NewMem.BLL
                                 };
                     cons = new SearchCondition();
                     cons.AddCondition("Id", mem.Id.ToString(), OperateType.Equal);
-                    DALFactory<Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
+                    DALFactory<NewMem.DAL.Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
 
 
                     _memberInfo.Gender = gender;
@@ -1031,7 +1031,7 @@ namespace NewMem.BLL
                 SearchCondition whereParam = new SearchCondition();
                 whereParam.AddCondition("OpenId", openId, OperateType.Equal);
                 whereParam.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
-                var member = DALFactory<Member>.Instance.List(whereParam.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
+                var member = DALFactory<NewMem.DAL.Member>.Instance.List(whereParam.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
 
 
 
@@ -1240,7 +1240,7 @@ namespace NewMem.BLL
                 bool canShare = false;
                 if (memId > 0)
                 {
-                    mem = DALFactory<Member>.Instance.FindByPrimaryKey(memId.ToString());
+                    mem = DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(memId.ToString());
                     if (mem == null)
                     {
                         return Commons.ShowMessage(StatusEnum.DbOptError, "会员不存在");
@@ -1316,7 +1316,7 @@ namespace NewMem.BLL
                         Points = 0,
                         VipCardNum = phone
                     };
-                    object newId = DALFactory<Member>.Instance.InsertRetIdentity(mem);
+                    object newId = DALFactory<NewMem.DAL.Member>.Instance.InsertRetIdentity(mem);
                     mem.Id = Convert.ToInt32(newId);
                     if (mem.Id < 1)
                     {
@@ -1543,7 +1543,7 @@ namespace NewMem.BLL
                         cons = new SearchCondition();
                         cons.AddCondition("Phone", phone, OperateType.Equal);
                         cons.AddCondition("CompanyCode", companyCode2, OperateType.Equal);
-                        var mem2 = DALFactory<Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
+                        var mem2 = DALFactory<NewMem.DAL.Member>.Instance.List(cons.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
                         if (mem2 == null)
                         {
                             mem2 = new MemberInfo()
@@ -1561,7 +1561,7 @@ namespace NewMem.BLL
                                 Status = (int)MemberStatusEnum.Enable,
                                 VipCardNum = phone
                             };
-                            mem2.Id = Convert.ToInt32(DALFactory<Member>.Instance.InsertRetIdentity(mem2));
+                            mem2.Id = Convert.ToInt32(DALFactory<NewMem.DAL.Member>.Instance.InsertRetIdentity(mem2));
                         }
                         else
                         {
@@ -1578,7 +1578,7 @@ namespace NewMem.BLL
 
                                 cons = new SearchCondition();
                                 cons.AddCondition("Id", mem2.Id.ToString(), OperateType.Equal);
-                                DALFactory<Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
+                                DALFactory<NewMem.DAL.Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
                             }
                             else //不改变店员
                             {
@@ -1588,7 +1588,7 @@ namespace NewMem.BLL
                                 };
                                 cons = new SearchCondition();
                                 cons.AddCondition("Id", mem2.Id.ToString(), OperateType.Equal);
-                                DALFactory<Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
+                                DALFactory<NewMem.DAL.Member>.Instance.UpdateByCondition(updateObj.ToString(), cons.ConditionStr);
                             }
                         }
 

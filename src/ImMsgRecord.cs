@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.Linq;
 using NewMem.DAL;
 using NewMem.Model;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NewMem.Sync;
 using NewMem.Cache;
-using System.Data.SqlClient;
 
 namespace NewMem.BLL
 {

@@ -2,7 +2,6 @@ using NewMem.Model;
 using NewMem.DAL;
 using NewMem.utility;
 using Newtonsoft.Json;
-using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.BLL

@@ -1,0 +1,11 @@
+using NewMem.Model;
+
+namespace NewMem.DAL
+{
+    /// <summary>
+    /// 系统日志
+    /// </summary>
+    public class SysLog : BaseDAL<SysLogInfo>
+    {
+    }
+}

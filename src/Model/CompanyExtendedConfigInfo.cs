@@ -1,0 +1,14 @@
+namespace NewMem.Model
+{
+    /// <summary>
+    /// 公司扩展配置
+    /// </summary>
+    public class CompanyExtendedConfigInfo : BaseModel
+    {
+        public int Id { get; set; }
+        public string CompanyCode { get; set; }
+        public int FixedLevel { get; set; }
+        public int AccessControl { get; set; }
+        public int ChangeKFWithOrder { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace NewMem.Model
+{
+    /// <summary>
+    /// 状态
+    /// </summary>
+    public enum EnumState
+    {
+        /// <summary>
+        /// 入会
+        /// </summary>
+        Join = 1
+    }
+}

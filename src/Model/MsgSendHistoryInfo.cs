@@ -1,0 +1,22 @@
+using System;
+
+namespace NewMem.Model
+{
+    /// <summary>
+    /// 群发消息记录
+    /// </summary>
+    public class MsgSendHistoryInfo : BaseModel
+    {
+        public int Id { get; set; }
+        public string CompanyCode { get; set; }
+        public string Title { get; set; }
+        public string MsgType { get; set; }
+        public string MediaId { get; set; }
+        public long MsgId { get; set; }
+        public string SentContent { get; set; }
+        public int SentCount { get; set; }
+        public int ErrorCount { get; set; }
+        public string Result { get; set; }
+        public DateTime DateAdded { get; set; }
+    }
+}
