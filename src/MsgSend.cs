@@ -455,7 +455,7 @@ namespace NewMem.BLL
 
                 var sc = new SearchCondition();
                 sc.AddCondition("CompanyCode", userInfo.CompanyCode, OperateType.等于);
-                sc.AddCondition("title", string.Join(",", realInfos.Select(u => u.title)), OperateType.不包含);
+                sc.AddCondition("title", string.Join(",", realInfos.Select(u => u.title)), OperateType.包含);
                 var infos = cArtMaterialDal.List(sc.ConditionStr);
                 if (infos.Count > 0)
                 {

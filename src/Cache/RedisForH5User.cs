@@ -1,5 +1,6 @@
 using System;
 using NewMem.Model;
+using Newtonsoft.Json;
 
 namespace NewMem.Cache
 {
@@ -8,6 +9,12 @@ namespace NewMem.Cache
     /// </summary>
     public static class RedisForH5User
     {
-        public static bool SetH5UserFromRedis(string key, MemberInfo member) { throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start"); }
+        /// <summary>
+        /// 写入(刷新)登录会员,保留一天
+        /// </summary>
+        public static bool SetH5UserFromRedis(string key, MemberInfo member)
+        {
+            return RedisHelper.Db.StringSet(key, JsonConvert.SerializeObject(member), TimeSpan.FromDays(1));
+        }
     }
 }

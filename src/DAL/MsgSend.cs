@@ -1,5 +1,6 @@
 using System;
 using NewMem.Model;
+using NewMem.utility;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.DAL
@@ -9,6 +10,19 @@ namespace NewMem.DAL
     /// </summary>
     public class MsgSend : BaseDAL<MsgSendHistoryInfo>
     {
+        /// <summary>
+        /// 公众号接口地址(配置WechatUrl)
+        /// </summary>
+        private static string WxUrl(string path, string accessToken)
+        {
+            return Commons.App("WechatUrl") + path + "?access_token=" + Uri.EscapeDataString(accessToken ?? "");
+        }
+
+        private static JObject WxPost(string path, string accessToken, string json)
+        {
+            return JObject.Parse(HttpHelper.Post(WxUrl(path, accessToken), json));
+        }
+
         /// <summary>
         /// 群发的筛选项
         /// </summary>
@@ -30,7 +44,12 @@ namespace NewMem.DAL
         /// </summary>
         public string AddMpMaterial(string accessToken, string type, string fileName, string localName)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            var result = JObject.Parse(HttpHelper.PostFile(WxUrl("cgi-bin/material/add_material", accessToken) + "&type=" + type, "media", fileName, localName));
+            string mediaId = result.GetValueExt("media_id");
+            if (string.IsNullOrEmpty(mediaId))
+                throw new MyException("上传素材失败:" + result.GetValueExt("errmsg"));
+            DALFactory<WxMaterial>.Instance.Insert(new WxMaterialInfo { MediaId = mediaId, LocalUrl = localName });
+            return mediaId;
         }
 
         /// <summary>
@@ -38,7 +57,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject AddMpNews(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/material/add_news", accessToken, json);
         }
 
         /// <summary>
@@ -46,7 +65,10 @@ namespace NewMem.DAL
         /// </summary>
         public string AddMpImage(string accessToken, string fileName, string localName)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            var result = JObject.Parse(HttpHelper.PostFile(WxUrl("cgi-bin/media/uploadimg", accessToken), "media", fileName, localName));
+            if (result.GetValueExt<int>("errcode", 0) != 0)
+                throw new MyException("上传图片失败:" + result.GetValueExt("errmsg"));
+            return result.GetValueExt("url");
         }
 
         /// <summary>
@@ -54,7 +76,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject AddMpCard(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("card/mpnews/gethtml", accessToken, json);
         }
 
         /// <summary>
@@ -62,7 +84,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject SendNewsMsg(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/message/mass/send", accessToken, json);
         }
 
         /// <summary>
@@ -70,7 +92,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject SendImageMsg(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/message/mass/send", accessToken, json);
         }
 
         /// <summary>
@@ -78,7 +100,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject SendCardMsg(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/message/mass/send", accessToken, json);
         }
 
         /// <summary>
@@ -86,7 +108,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject SendTextMsg(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/message/mass/send", accessToken, json);
         }
 
         /// <summary>
@@ -94,7 +116,7 @@ namespace NewMem.DAL
         /// </summary>
         public JObject GetMpMaterial(string accessToken, string json)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            return WxPost("cgi-bin/material/get_material", accessToken, json);
         }
     }
 }

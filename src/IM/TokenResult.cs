@@ -1,5 +1,3 @@
-using System;
-
 namespace NewMem.IM.methods
 {
     /// <summary>
@@ -7,6 +5,14 @@ namespace NewMem.IM.methods
     /// </summary>
     public class TokenResult
     {
-        public string getToken() { throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start"); }
+        public int code { get; set; }
+        public string userId { get; set; }
+        public string token { get; set; }
+        public string errorMessage { get; set; }
+
+        public string getToken()
+        {
+            return token;
+        }
     }
 }

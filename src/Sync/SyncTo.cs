@@ -1,4 +1,4 @@
-using System;
+using NewMem.utility;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.Sync
@@ -8,6 +8,12 @@ namespace NewMem.Sync
     /// </summary>
     public static class SyncTo
     {
-        public static bool PushOrderToZGJ(JObject order) { throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start"); }
+        /// <summary>
+        /// 推送订单到中台
+        /// </summary>
+        public static bool PushOrderToZGJ(JObject order)
+        {
+            return SyncFrom.Call("orders", order).GetValueExt<int>("ResponseId", 1) == 0;
+        }
     }
 }

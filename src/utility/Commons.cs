@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -102,14 +104,32 @@ namespace NewMem.utility
             throw new NotImplementedException("Member rights bags, vouchers and their exchange (NewMem.BLL.MemberRights)");
         }
 
+        /// <summary>
+        /// 发送短信,返回短信网关的结果(ResponseID为0表示成功)
+        /// </summary>
         public static string SendSms(string phone, string tpl, JObject para, string tplId, string companyCode)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            var body = new JObject { { "Phone", phone }, { "Tpl", tpl }, { "TplId", tplId }, { "Para", para }, { "CompanyCode", companyCode } };
+            return HttpHelper.Post(App("SmsUrl") + "send", body.ToString());
         }
 
+        /// <summary>
+        /// 微信JS-SDK页面签名
+        /// </summary>
         public static JObject GetWechatSign(string appId, string appSecret, string url)
         {
-            throw new NotImplementedException("Stand-ins for the outside systems, the project's clients of them, Redis, and the start");
+            string wxUrl = App("WechatUrl");
+            var token = JObject.Parse(HttpHelper.Get(wxUrl + "cgi-bin/token?grant_type=client_credential&appid=" + Uri.EscapeDataString(appId) + "&secret=" + Uri.EscapeDataString(appSecret)));
+            if (token.GetValueExt<int>("errcode", 0) != 0)
+                throw new MyException("获取access_token失败:" + token.GetValueExt("errmsg"));
+            var ticket = JObject.Parse(HttpHelper.Get(wxUrl + "cgi-bin/ticket/getticket?type=jsapi&access_token=" + token.GetValueExt("access_token")));
+            if (ticket.GetValueExt<int>("errcode", 0) != 0)
+                throw new MyException("获取jsapi_ticket失败:" + ticket.GetValueExt("errmsg"));
+            string nonceStr = Guid.NewGuid().ToString("N");
+            string timestamp = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
+            string str = "jsapi_ticket=" + ticket.GetValueExt("ticket") + "&noncestr=" + nonceStr + "&timestamp=" + timestamp + "&url=" + url;
+            string signature = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(str))).ToLower();
+            return new JObject { { "appId", appId }, { "timestamp", timestamp }, { "nonceStr", nonceStr }, { "signature", signature } };
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using NewMem.utility;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.Tests
@@ -11,6 +12,16 @@ namespace NewMem.Tests
         public static string NewCompany()
         {
             return "T" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        /// <summary>
+        /// A company of its own on the platform stand-in, copied from C001; its platform token is its code.
+        /// </summary>
+        public static string NewPlatformCompany()
+        {
+            var comCode = NewCompany();
+            HttpHelper.Post(Commons.App("ErpUrl") + "companies", new JObject { { "CompanyCode", comCode }, { "From", "C001" } }.ToString());
+            return comCode;
         }
 
         public static JObject Parse(string result)
