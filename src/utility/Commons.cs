@@ -30,6 +30,16 @@ namespace NewMem.utility
         }
 
         /// <summary>
+        /// 文件目录(配置FileFolder下的子目录,不存在则创建)
+        /// </summary>
+        public static string FileFolder(string subFolder)
+        {
+            string dir = Path.Combine(AppContext.BaseDirectory, App("FileFolder"), subFolder);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
         /// 返回状态和提示信息
         /// </summary>
         public static string ShowMessage(StatusEnum status, string msg = "")
