@@ -1065,7 +1065,7 @@ namespace NewMem.BLL
                         jbag.Add("BagUid", mub.BagUid);
                         JArray rs = new JArray();
                         JArray servicesarray = JArray.Parse(bag.Services);
-                        if (servicesarray.Count > 0)
+                        if (servicesarray.Count > 0 || JArray.Parse(bag.Vouchers).Count > 0)
                         {
                             whereParam = new SearchCondition();
                             whereParam.AddCondition("MemberId", member.Id.ToString(), OperateType.Equal);
@@ -1465,7 +1465,7 @@ namespace NewMem.BLL
             ResultMessage resultMessage = new ResultMessage();
             string data = SyncFrom.GetAppId(_memberInfo.CompanyCode);
             resultMessage.Data = data;
-            return JsonConvert.SerializeObject(data);
+            return JsonConvert.SerializeObject(resultMessage);
 
 
         }

@@ -889,7 +889,7 @@ namespace NewMem.BLL
                 {
                     SearchCondition s1 = new SearchCondition();
                     s1.AddCondition("CompanyCode", tagInfo.CompanyCode, OperateType.等于);
-                
+                    s1.AddCondition("OpenId", "", OperateType.不等于);
                     memberCount = DataConvert.ToInt32(DALFactory<NewMem.DAL.Member>.Instance.Scalar(s1.ConditionStr, "Count(1)")+"");
                 }
 

@@ -170,7 +170,7 @@ namespace NewMem.BLL
                                 Name = name + "-" + item.GetValueExt("FaceValue", "") + "元代金券",
                             };
                             string VoucherId = DALFactory<MemberVouchers>.Instance.InsertRetIdentity(modelVoucherFind).ToString();
-                            item.Add("Id", VoucherId);
+                            item.SetProperty("Id", VoucherId);
                             vouchersNew.Add(item);
                         }
                         JObject json = new JObject {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using NewMem.Model;
+using NewMem.utility;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.DAL
@@ -14,7 +17,24 @@ namespace NewMem.DAL
         /// </summary>
         public JObject GetIMMsgRecord(string companyCode, JObject para)
         {
-            throw new NotImplementedException("Member management for staff (NewMem.BLL.Member)");
+            string memUser = para.GetValueExt("memUser", "");
+            string kfUser = para.GetValueExt("kfUser", "");
+            string startDate = para.GetValueExt("startDate", "");
+            string endDate = para.GetValueExt("endDate", "");
+            var paras = new List<object> { companyCode, memUser, kfUser };
+            string from = " FROM `ImMsgRecord` WHERE `CompanyCode`=@p0 AND ((`fromUserId`=@p1 AND `toUserId`=@p2) OR (`fromUserId`=@p2 AND `toUserId`=@p1))";
+            if (!string.IsNullOrEmpty(startDate))
+            {
+                paras.Add(startDate);
+                from += " AND `DateAdded`>=@p" + (paras.Count - 1);
+            }
+            if (!string.IsNullOrEmpty(endDate))
+            {
+                paras.Add(endDate.Length == 10 ? endDate + " 23:59:59" : endDate);
+                from += " AND `DateAdded`<=@p" + (paras.Count - 1);
+            }
+            return PageQuery("SELECT `Id`,`fromUserId`,`toUserId`,`objectName`,`content`,`FromId`,`ToId`,`DateAdded`" + from,
+                "SELECT COUNT(1)" + from, " ORDER BY `DateAdded`,`Id`", paras, para);
         }
 
         /// <summary>
@@ -22,7 +42,15 @@ namespace NewMem.DAL
         /// </summary>
         public JArray GetChatedMemberCount(string companyCode, int[] kfIds)
         {
-            throw new NotImplementedException("Staff app, mass-message search, IM chat records and member reports");
+            if (kfIds == null || kfIds.Length == 0)
+                return new JArray();
+            var paras = new List<object> { companyCode };
+            paras.AddRange(kfIds.Select(id => (object)id.ToString()));
+            string sql = "SELECT `KFID`,COUNT(DISTINCT `MemberId`) AS `MemberCount` FROM ("
+                + "SELECT IF(`fromUserId` LIKE 'kf\\_%',`FromId`,`ToId`) AS `KFID`,IF(`fromUserId` LIKE 'kf\\_%',`ToId`,`FromId`) AS `MemberId` FROM `ImMsgRecord`"
+                + " WHERE `CompanyCode`=@p0 AND ((`fromUserId` LIKE 'kf\\_%' AND `toUserId` LIKE 'wx\\_%') OR (`fromUserId` LIKE 'wx\\_%' AND `toUserId` LIKE 'kf\\_%'))) t"
+                + " WHERE `KFID` IN (" + string.Join(",", kfIds.Select((id, i) => "@p" + (i + 1))) + ") GROUP BY `KFID`";
+            return ToJArray(Query(sql, paras));
         }
 
         /// <summary>
@@ -30,7 +58,26 @@ namespace NewMem.DAL
         /// </summary>
         public JObject GetChatedMembers(string companyCode, JObject para)
         {
-            throw new NotImplementedException("Staff app, mass-message search, IM chat records and member reports");
+            var paras = new List<object> { companyCode, para.GetValueExt("kfUser", "") };
+            string from = " FROM (SELECT IF(`fromUserId`=@p1,`ToId`,`FromId`) AS `MemberId`,MAX(`DateAdded`) AS `LastChatTime` FROM `ImMsgRecord`"
+                + " WHERE `CompanyCode`=@p0 AND ((`fromUserId`=@p1 AND `toUserId` LIKE 'wx\\_%') OR (`toUserId`=@p1 AND `fromUserId` LIKE 'wx\\_%')) GROUP BY `MemberId`) t"
+                + " JOIN `Member` m ON m.`Id`=t.`MemberId` AND m.`CompanyCode`=@p0";
+            return PageQuery("SELECT m.`Id`,m.`NickName`,m.`RealName`,m.`Phone`,m.`AvatarUrl`,t.`LastChatTime`" + from,
+                "SELECT COUNT(1)" + from, " ORDER BY t.`LastChatTime` DESC,m.`Id`", paras, para);
+        }
+
+        /// <summary>
+        /// 分页查询,返回分页信息和Data;页码页数取para的pageIndex,pageSize(不区分大小写)
+        /// </summary>
+        private JObject PageQuery(string sql, string countSql, string orderBy, List<object> paras, JObject para)
+        {
+            var page = new PageInfo { PageIndex = para.GetValueExt("pageIndex", 1), PageSize = para.GetValueExt("pageSize", 15) };
+            page.SetTotalRows(Convert.ToInt32(ExecuteScalar(countSql, paras)));
+            var pageParas = new List<object>(paras) { Math.Max(page.PageIndex - 1, 0) * page.PageSize, page.PageSize };
+            JArray data = ToJArray(Query(sql + orderBy + " LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1), pageParas));
+            JObject result = JObject.FromObject(page);
+            result.Add("Data", data);
+            return result;
         }
     }
 }

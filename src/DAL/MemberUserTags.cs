@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using NewMem.Model;
 
 namespace NewMem.DAL
@@ -13,7 +14,8 @@ namespace NewMem.DAL
         /// </summary>
         public int GetTagUserCount_InShop(string companyCode, int branchId, int tagId)
         {
-            throw new NotImplementedException("Member management for staff (NewMem.BLL.Member)");
+            return Convert.ToInt32(ExecuteScalar("SELECT COUNT(1) FROM `Member` m WHERE m.`CompanyCode`=@p0" + Member.InShop
+                + " AND m.`Id` IN (SELECT `MemberId` FROM `MemberUserTags` WHERE `TagId`=@p2)", new List<object> { companyCode, branchId, tagId }));
         }
     }
 }

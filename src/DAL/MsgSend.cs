@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using NewMem.Model;
 using NewMem.utility;
 using Newtonsoft.Json.Linq;
@@ -28,7 +30,12 @@ namespace NewMem.DAL
         /// </summary>
         public JObject SearchCondition(string companyCode)
         {
-            throw new NotImplementedException("Staff app, mass-message search, IM chat records and member reports");
+            var paras = new List<object> { companyCode };
+            return new JObject
+            {
+                { "Levels", ToJArray(Query("SELECT `Id`,`Name` FROM `MemberLevel` WHERE `CompanyCode`=@p0 ORDER BY `Level`,`Id`", paras)) },
+                { "Tags", ToJArray(Query("SELECT `Id`,`Name`,`Color` FROM `MemberTags` WHERE `CompanyCode`=@p0 AND `IsSystem`=0 ORDER BY `Weight` DESC,`Id`", paras)) }
+            };
         }
 
         /// <summary>
@@ -36,7 +43,47 @@ namespace NewMem.DAL
         /// </summary>
         public JObject MemberSearch(string companyCode, JObject jsonPara)
         {
-            throw new NotImplementedException("Staff app, mass-message search, IM chat records and member reports");
+            var paras = new List<object> { companyCode };
+            //只查有OpenId(能收到群发)的会员
+            string where = " WHERE `CompanyCode`=@p0 AND `OpenId`<>''";
+            string levels = InList("`LevelId`", jsonPara.GetValueExt("LevelIds", ""), paras);
+            if (levels != "")
+                where += " AND " + levels;
+            //会员门店或门店归属记录在所选门店中
+            string shops = InList("`ShopId`", jsonPara.GetValueExt("ShopIds", ""), paras);
+            if (shops != "")
+                where += " AND (" + shops + " OR `Id` IN (SELECT `MemberId` FROM `MemberInShopDetail` WHERE `CompanyCode`=@p0 AND " + shops + "))";
+            string kfs = InList("`KFId`", jsonPara.GetValueExt("KFIds", ""), paras);
+            if (kfs != "")
+                where += " AND " + kfs;
+            string phones = InList("`Phone`", jsonPara.GetValueExt("TelPhones", ""), paras);
+            if (phones != "")
+                where += " AND " + phones;
+            string tags = InList("`TagId`", jsonPara.GetValueExt("TagIds", ""), paras);
+            if (tags != "")
+                where += " AND `Id` IN (SELECT `MemberId` FROM `MemberUserTags` WHERE `CompanyCode`=@p0 AND " + tags + ")";
+            var page = new PageInfo { PageIndex = jsonPara.GetValueExt("PageIndex", 1), PageSize = jsonPara.GetValueExt("PageSize", 15) };
+            page.SetTotalRows(Convert.ToInt32(ExecuteScalar("SELECT COUNT(1) FROM `Member`" + where, paras)));
+            string limit = " LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1);
+            paras.Add(Math.Max(page.PageIndex - 1, 0) * page.PageSize);
+            paras.Add(page.PageSize);
+            JObject result = JObject.FromObject(page);
+            result.Add("Data", ToJArray(Query("SELECT `Id`,`OpenId`,`Phone`,`RealName`,`NickName`,`LevelName`,`ShopName`,`KFName` FROM `Member`"
+                + where + " ORDER BY `Id` DESC" + limit, paras)));
+            return result;
+        }
+
+        /// <summary>
+        /// 逗号分隔的值写成 字段 IN (参数...),没有值时为空
+        /// </summary>
+        private static string InList(string field, string values, List<object> paras)
+        {
+            var list = values.Split(',').Select(v => v.Trim()).Where(v => v != "").Distinct().ToList();
+            if (list.Count == 0)
+                return "";
+            string names = string.Join(",", list.Select((v, i) => "@p" + (paras.Count + i)));
+            paras.AddRange(list);
+            return field + " IN (" + names + ")";
         }
 
         /// <summary>

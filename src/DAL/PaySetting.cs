@@ -1,5 +1,6 @@
 using System;
 using NewMem.Model;
+using NewMem.utility;
 using Newtonsoft.Json.Linq;
 
 namespace NewMem.DAL
@@ -14,7 +15,10 @@ namespace NewMem.DAL
         /// </summary>
         public JObject GetPaySetting(string companyCode)
         {
-            throw new NotImplementedException("The members' mobile pages (H5)");
+            var s = new SearchCondition();
+            s.AddCondition("CompanyCode", companyCode, OperateType.Equal);
+            PaySettingInfo setting = FindByCondition(s.ConditionStr);
+            return setting == null ? null : JObject.FromObject(setting);
         }
     }
 }

@@ -473,7 +473,7 @@ CREATE TABLE `PaySetting` (
     KEY `IX_PaySetting_CompanyCode` (`CompanyCode`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
--- 积分兑换及权益核销订单(含会员信息)
+-- 积分兑换及权益核销订单(含会员信息);PartnerId为兑换管理的类型:611权益核销为1,610积分兑换(门店)为3
 CREATE VIEW `vMemberExchangeOrder` AS
 SELECT o.`Id`, o.`CompanyCode`, o.`OrderCode`, o.`MemberId`,
     IFNULL(m.`RealName`, '') AS `RealName`,
@@ -481,7 +481,9 @@ SELECT o.`Id`, o.`CompanyCode`, o.`OrderCode`, o.`MemberId`,
     IFNULL(m.`VipCardNum`, '') AS `VIPCardNum`,
     IFNULL(l.`Name`, IFNULL(m.`LevelName`, '')) AS `LevelName`,
     m.`DateAdded` AS `JoinDate`,
-    o.`Details`, o.`Points`, o.`PartnerId`, o.`BranchId`, o.`BranchName`, o.`UserNameAdded`, o.`DateAdded`
+    o.`Details`, o.`Points`,
+    CASE o.`PartnerId` WHEN 611 THEN 1 WHEN 610 THEN 3 ELSE o.`PartnerId` END AS `PartnerId`,
+    o.`BranchId`, o.`BranchName`, o.`UserNameAdded`, o.`DateAdded`
 FROM `MemberExchangeOrder` o
 LEFT JOIN `Member` m ON m.`Id` = o.`MemberId`
 LEFT JOIN `MemberLevel` l ON l.`Id` = m.`LevelId`;

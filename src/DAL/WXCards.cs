@@ -10,11 +10,12 @@ namespace NewMem.DAL
     public class WXCards : BaseDAL<WXCardsInfo>
     {
         /// <summary>
-        /// 会员未使用且未过期的卡券
+        /// 会员未使用(Status为0)且未过期的卡券
         /// </summary>
         public JArray GetCouponByOpenId(string companyCode, string openId)
         {
-            throw new NotImplementedException("The members' mobile pages (H5)");
+            string sql = "SELECT * FROM `WXCards` WHERE `CompanyCode`=@p0 AND `OpenId`=@p1 AND `Status`=0 AND `ExpireDate`>NOW() ORDER BY `ExpireDate`";
+            return ToJArray(Query(sql, new object[] { companyCode, openId }));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace NewMem.Model
         /// </summary>
         public string Details { get; set; }
         /// <summary>
-        /// 来源 3手工补录积分 7服务积分
+        /// 来源 3手工补录积分 6积分兑换 7服务积分
         /// </summary>
         public int Source { get; set; }
         /// <summary>

@@ -5,10 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
+using ZXing;
 
 namespace NewMem.utility
 {
@@ -99,19 +102,83 @@ namespace NewMem.utility
             }
         }
 
+        /// <summary>
+        /// 生成条形码(Code128)图片,保存在FileFolder/BarCode下,返回图片路径
+        /// </summary>
         public static string CreateBarCode(int width, int height, string text)
         {
-            throw new NotImplementedException("The members' mobile pages (H5)");
+            var writer = new BarcodeWriterPixelData
+            {
+                Format = BarcodeFormat.CODE_128,
+                Options = new ZXing.Common.EncodingOptions { Width = width, Height = height, PureBarcode = true }
+            };
+            using (var bitmap = ToBitmap(writer.Write(text)))
+                return SavePng(bitmap, "BarCode");
         }
 
+        /// <summary>
+        /// 生成二维码图片,微信卡券的保存在FileFolder/WXCard下,其它在FileFolder/QRCode下,返回图片路径
+        /// </summary>
         public static string CreateQRCode1(string url, int size, int pathType = 0)
         {
-            throw new NotImplementedException("Member rights bags, vouchers and their exchange (NewMem.BLL.MemberRights)");
+            using (var bitmap = ToBitmap(QRCodeWriter(size).Write(url)))
+                return SavePng(bitmap, pathType == (int)NewMem.Model.PathTypeEnum.WXCardPath ? "WXCard" : "QRCode");
         }
 
+        /// <summary>
+        /// 生成微信支付商家券二维码图片,二维码下方写券名,保存在FileFolder/QRCode下,返回图片路径
+        /// </summary>
         public static string CreateWechatPayCouponQRCode(string url, string couponName)
         {
-            throw new NotImplementedException("Member rights bags, vouchers and their exchange (NewMem.BLL.MemberRights)");
+            const int nameHeight = 60;
+            using (var qr = ToBitmap(QRCodeWriter(400).Write(url)))
+            using (var bitmap = new SKBitmap(qr.Width, qr.Height + nameHeight))
+            using (var canvas = new SKCanvas(bitmap))
+            using (var typeface = SKTypeface.FromFile(FontFile))
+            using (var font = new SKFont(typeface, 28))
+            using (var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true })
+            {
+                canvas.Clear(SKColors.White);
+                canvas.DrawBitmap(qr, 0, 0);
+                float textWidth = font.MeasureText(couponName);
+                if (textWidth > bitmap.Width - 20)
+                    font.Size = font.Size * (bitmap.Width - 20) / textWidth;
+                canvas.DrawText(couponName, bitmap.Width / 2f, qr.Height + (nameHeight + font.Size) / 2, SKTextAlign.Center, font, paint);
+                return SavePng(bitmap, "QRCode");
+            }
+        }
+
+        /// <summary>
+        /// 中文字体(Debian的fonts-wqy-microhei)
+        /// </summary>
+        private const string FontFile = "/usr/share/fonts/truetype/wqy/wqy-microhei.ttc";
+
+        private static BarcodeWriterPixelData QRCodeWriter(int size)
+        {
+            return new BarcodeWriterPixelData
+            {
+                Format = BarcodeFormat.QR_CODE,
+                Options = new ZXing.QrCode.QrCodeEncodingOptions { Width = size, Height = size, Margin = 1, CharacterSet = "UTF-8" }
+            };
+        }
+
+        private static SKBitmap ToBitmap(ZXing.Rendering.PixelData pixelData)
+        {
+            var bitmap = new SKBitmap(new SKImageInfo(pixelData.Width, pixelData.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            Marshal.Copy(pixelData.Pixels, 0, bitmap.GetPixels(), pixelData.Pixels.Length);
+            return bitmap;
+        }
+
+        /// <summary>
+        /// 保存为PNG文件,返回相对程序目录的路径
+        /// </summary>
+        private static string SavePng(SKBitmap bitmap, string subFolder)
+        {
+            string fileName = Guid.NewGuid().ToString("N") + ".png";
+            using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+            using (var stream = File.Create(Path.Combine(FileFolder(subFolder), fileName)))
+                data.SaveTo(stream);
+            return App("FileFolder") + "/" + subFolder + "/" + fileName;
         }
 
         /// <summary>
