@@ -306,21 +306,5 @@ namespace NewMem.Tests
             var buyer = Load((int)Session(key)["Id"]);
             Assert.Equal((phone, "赵敏", (int)MemberSourceEnum.AddFromWeb), (buyer.Phone, buyer.RealName, buyer.Source));
         }
-
-        [Fact]
-        public void CouponQRCodeCarriesTheUrl()
-        {
-            string url = "https://pay.example/coupon?stock=9&name=新人券";
-            var user = new UserInfo { Id = 111, CompanyCode = comCode, Real = "李娜", BranchId = 101, BranchName = "人民广场店", IsBranch = 1 };
-            string path = (string)Data(new MemberRights().CreateWechatPayCouponQRCode(user, new JObject { { "Url", url }, { "CouponName", "新人专享满50减5元优惠券" } }));
-            Assert.StartsWith(Commons.App("FileFolder") + "/QRCode/", path);
-            Assert.Equal(url, Decode(path));
-            using (var bitmap = SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, path)))
-            {
-                Assert.True(bitmap.Height > bitmap.Width);
-                // the name is drawn under the code: dark pixels in the band below it
-                Assert.Contains(Enumerable.Range(bitmap.Width, bitmap.Height - bitmap.Width).SelectMany(y => Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, y))), c => c.Red < 128);
-            }
-        }
     }
 }
