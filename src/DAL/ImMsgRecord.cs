@@ -65,19 +65,5 @@ namespace NewMem.DAL
             return PageQuery("SELECT m.`Id`,m.`NickName`,m.`RealName`,m.`Phone`,m.`AvatarUrl`,t.`LastChatTime`" + from,
                 "SELECT COUNT(1)" + from, " ORDER BY t.`LastChatTime` DESC,m.`Id`", paras, para);
         }
-
-        /// <summary>
-        /// 分页查询,返回分页信息和Data;页码页数取para的pageIndex,pageSize(不区分大小写)
-        /// </summary>
-        private JObject PageQuery(string sql, string countSql, string orderBy, List<object> paras, JObject para)
-        {
-            var page = new PageInfo { PageIndex = para.GetValueExt("pageIndex", 1), PageSize = para.GetValueExt("pageSize", 15) };
-            page.SetTotalRows(Convert.ToInt32(ExecuteScalar(countSql, paras)));
-            var pageParas = new List<object>(paras) { Math.Max(page.PageIndex - 1, 0) * page.PageSize, page.PageSize };
-            JArray data = ToJArray(Query(sql + orderBy + " LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1), pageParas));
-            JObject result = JObject.FromObject(page);
-            result.Add("Data", data);
-            return result;
-        }
     }
 }

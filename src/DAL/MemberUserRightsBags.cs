@@ -44,15 +44,9 @@ namespace NewMem.DAL
                 from += " AND b.`DateAdded`<=@p" + (paras.Count - 1);
             }
 
-            var page = new PageInfo { PageIndex = jsonPara.GetValueExt("PageIndex", 1), PageSize = jsonPara.GetValueExt("PageSize", 15) };
-            page.SetTotalRows(Convert.ToInt32(ExecuteScalar("SELECT COUNT(1)" + from, paras)));
-            var pageParas = new List<object>(paras) { Math.Max(page.PageIndex - 1, 0) * page.PageSize, page.PageSize };
-            string sql = "SELECT b.`Id`,b.`MemberId`,IFNULL(m.`RealName`,'') AS `RealName`,IFNULL(m.`Phone`,'') AS `Phone`,IFNULL(m.`VipCardNum`,'') AS `VipCardNum`,"
-                + "b.`BagId`,b.`BagName`,b.`BagUid`,IFNULL(r.`Price`,0) AS `Price`,b.`SourceOrder`,b.`Source`,b.`ShopId`,b.`ShopName`,b.`ExpireDate`,b.`DateAdded`"
-                + from + " ORDER BY b.`Id` DESC LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1);
-            JObject result = JObject.FromObject(page);
-            result.Add("Data", ToJArray(Query(sql, pageParas)));
-            return result;
+            return PageQuery("SELECT b.`Id`,b.`MemberId`,IFNULL(m.`RealName`,'') AS `RealName`,IFNULL(m.`Phone`,'') AS `Phone`,IFNULL(m.`VipCardNum`,'') AS `VipCardNum`,"
+                + "b.`BagId`,b.`BagName`,b.`BagUid`,IFNULL(r.`Price`,0) AS `Price`,b.`SourceOrder`,b.`Source`,b.`ShopId`,b.`ShopName`,b.`ExpireDate`,b.`DateAdded`" + from,
+                "SELECT COUNT(1)" + from, " ORDER BY b.`Id` DESC", paras, jsonPara);
         }
     }
 }

@@ -62,15 +62,8 @@ namespace NewMem.DAL
             string tags = InList("`TagId`", jsonPara.GetValueExt("TagIds", ""), paras);
             if (tags != "")
                 where += " AND `Id` IN (SELECT `MemberId` FROM `MemberUserTags` WHERE `CompanyCode`=@p0 AND " + tags + ")";
-            var page = new PageInfo { PageIndex = jsonPara.GetValueExt("PageIndex", 1), PageSize = jsonPara.GetValueExt("PageSize", 15) };
-            page.SetTotalRows(Convert.ToInt32(ExecuteScalar("SELECT COUNT(1) FROM `Member`" + where, paras)));
-            string limit = " LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1);
-            paras.Add(Math.Max(page.PageIndex - 1, 0) * page.PageSize);
-            paras.Add(page.PageSize);
-            JObject result = JObject.FromObject(page);
-            result.Add("Data", ToJArray(Query("SELECT `Id`,`OpenId`,`Phone`,`RealName`,`NickName`,`LevelName`,`ShopName`,`KFName` FROM `Member`"
-                + where + " ORDER BY `Id` DESC" + limit, paras)));
-            return result;
+            return PageQuery("SELECT `Id`,`OpenId`,`Phone`,`RealName`,`NickName`,`LevelName`,`ShopName`,`KFName` FROM `Member`" + where,
+                "SELECT COUNT(1) FROM `Member`" + where, " ORDER BY `Id` DESC", paras, jsonPara);
         }
 
         /// <summary>

@@ -18,14 +18,7 @@ namespace NewMem.DAL
         {
             var paras = new List<object>();
             string sql = MemberDataSql(companyCode, accessControl, shopId, jsonPara, paras);
-            var page = new PageInfo { PageIndex = jsonPara.GetValueExt("PageIndex", 1), PageSize = jsonPara.GetValueExt("PageSize", 15) };
-            page.SetTotalRows(Convert.ToInt32(ExecuteScalar("SELECT COUNT(1) FROM (" + sql + ") t", paras)));
-            string limit = " LIMIT @p" + paras.Count + ",@p" + (paras.Count + 1);
-            paras.Add(Math.Max(page.PageIndex - 1, 0) * page.PageSize);
-            paras.Add(page.PageSize);
-            JObject result = JObject.FromObject(page);
-            result.Add("Data", ToJArray(Query(sql + " ORDER BY `OrderMoney` DESC,m.`Id` DESC" + limit, paras)));
-            return result;
+            return PageQuery(sql, "SELECT COUNT(1) FROM (" + sql + ") t", " ORDER BY `OrderMoney` DESC,m.`Id` DESC", paras, jsonPara);
         }
 
         /// <summary>
