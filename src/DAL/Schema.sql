@@ -273,7 +273,7 @@ CREATE TABLE `MemberRightsBag` (
     `PointRules` TEXT NOT NULL DEFAULT '',
     `DiscountRules` TEXT NOT NULL DEFAULT '',
     `Vouchers` TEXT NOT NULL DEFAULT '',
-    `OtherServices` TEXT NOT NULL DEFAULT '',
+    `OtherServices` TEXT NOT NULL DEFAULT '[]',
     `Remark` VARCHAR(500) NOT NULL DEFAULT '',
     `DateAdded` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
     KEY `IX_MemberRightsBag_CompanyCode` (`CompanyCode`)

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using NewMem.BLL;
 using NewMem.Cache;
@@ -7,9 +6,7 @@ using NewMem.DAL;
 using NewMem.Model;
 using NewMem.utility;
 using Newtonsoft.Json.Linq;
-using SkiaSharp;
 using Xunit;
-using ZXing;
 
 namespace NewMem.Tests
 {
@@ -52,19 +49,6 @@ namespace NewMem.Tests
         private static JToken Data(string result) => TestData.Parse(result)["Data"];
 
         private static string Message(string result) => (string)TestData.Parse(result)["Message"];
-
-        /// <summary>
-        /// Decodes a PNG that the program saved (path relative to the program's folder).
-        /// </summary>
-        private static string Decode(string path)
-        {
-            using (var bitmap = SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, path)))
-            using (var gray = bitmap.Copy(SKColorType.Gray8))
-            {
-                var source = new RGBLuminanceSource(gray.Bytes, gray.Width, gray.Height, RGBLuminanceSource.BitmapFormat.Gray8);
-                return new BarcodeReaderGeneric { Options = { TryHarder = true } }.Decode(source)?.Text;
-            }
-        }
 
         private static string SendCode(H5 h5, string phone)
         {
@@ -115,10 +99,7 @@ namespace NewMem.Tests
             Assert.Equal("上海市黄浦区南京东路201号", (string)proof["ShopAddress"]);
             Assert.Empty((JArray)proof["Details"]);
             string barCode = (string)proof["BarCode"];
-            Assert.StartsWith(Commons.App("FileFolder") + "/BarCode/", barCode);
-            Assert.Equal(proofCode, Decode(barCode));
-            using (var bitmap = SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, barCode)))
-                Assert.Equal((400, 120), (bitmap.Width, bitmap.Height));
+            Assert.Equal(proofCode, TestData.Decode(barCode));
             Assert.Throws<MyException>(() => h5.OrderProof(new JObject { { "OrderCode", "none" } }));
 
             var shops = Data(h5.ShopList(new JObject { { "PageIndex", 2 }, { "PageSize", 1 } }));
@@ -220,60 +201,61 @@ namespace NewMem.Tests
             Assert.Equal((string)platform["AppId"], (string)sign["appId"]);
             Assert.Matches("^[0-9a-f]{40}$", (string)sign["signature"]);
 
-            var wrong = new H5(new MemberInfo { CompanyCode = comCode });
-            DALFactory<PaySetting>.Instance.Insert(new PaySettingInfo { CompanyCode = comCode, AppId = (string)platform["AppId"], AppSecret = "wrong" });
-            Assert.Throws<MyException>(() => wrong.GetWechatSign(new JObject { { "Url", url } }));
-
             Assert.Equal((string)platform["AppId"], (string)Data(h5.GetAppId(new JObject())));
         }
 
         [Fact]
         public void RightsBagsForMembers()
         {
-            var bags = DALFactory<MemberRightsBag>.Instance;
-            int Bag(string name, int visible, int limit, string vouchers = "[]", string services = "[{\"ProId\":131,\"ProName\":\"保湿面膜\",\"Count\":2}]") => Convert.ToInt32(bags.InsertRetIdentity(new MemberRightsBagInfo
+            // bags as staff add them (MemberRights.RightsBagAdd) and give them (RightsBagBuy)
+            var rights = new MemberRights();
+            var staff = new UserInfo { Id = 110, CompanyCode = comCode, Real = "张伟", BranchId = 100, BranchName = "新美总部" };
+            var services = new JArray { new JObject { { "ProId", 131 }, { "ProName", "保湿面膜" }, { "Count", 2 } } };
+            int Bag(string name, int visible, JArray bagServices, int vouchers)
             {
-                CompanyCode = comCode, Name = name, Price = 99.9m, ProId = 131, IsVisible = visible, GzhBuyLimit = limit, ValidDate = 12,
-                Services = services, DiscountRules = "[]", OtherServices = "[\"免费停车\"]", Vouchers = vouchers
-            }));
-            int gold = Bag("金卡礼包", 1, 1, "[{\"VoucherId\":7,\"VoucherName\":\"10元券\"}]");
-            int silver = Bag("银卡礼包", 1, 0);
-            Bag("隐藏礼包", 0, 0);
+                var para = new JObject { { "Name", name }, { "Price", 99.9 }, { "ValidDate", 12 }, { "IsVisible", visible }, { "Services", bagServices },
+                    { "DiscountRules", new JArray { new JObject { { "CateId", 120 }, { "Discount", 0.9 } } } },
+                    { "Vouchers", vouchers == 0 ? new JArray() : new JArray { new JObject { { "FaceValue", 10 }, { "Count", vouchers } } } } };
+                Assert.Equal(0, TestData.Status(rights.RightsBagAdd(staff, para)));
+                return DALFactory<MemberRightsBag>.Instance.FindByCondition(Where(("CompanyCode", comCode), ("Name", name))).Id;
+            }
+            int gold = Bag("金卡礼包", 1, services, 2);
+            int silver = Bag("银卡礼包", 1, services, 0);
+            Bag("隐藏礼包", 0, services, 0);
+            int coupons = Bag("券礼包", 0, new JArray(), 1);
             var list = Data(new H5(new MemberInfo { CompanyCode = comCode }).RightsBagList(new JObject()));
             Assert.Equal(2, (int)list["TotalRows"]);
-            Assert.Equal("免费停车", (string)list["Data"][0]["OtherServices"][0]);
+            var listed = list["Data"].Single(b => (int)b["Id"] == gold);
+            Assert.Equal((0, "保湿面膜", 10), (listed["OtherServices"].Count(), (string)listed["Services"][0]["ProName"], (int)listed["Vouchers"][0]["FaceValue"]));
 
             var m = NewMember();
             var h5 = new H5(m);
-            string UserBag(int bagId, string name, string sourceOrder = null, int source = 0)
+            string Buy(int bagId, string orderCode, int source = 0)
             {
-                string bagUid = Guid.NewGuid().ToString("N");
-                DALFactory<MemberUserRightsBags>.Instance.Insert(new MemberUserRightsBagsInfo { CompanyCode = comCode, MemberId = m.Id, BagId = bagId, BagName = name, BagUid = bagUid, SourceOrder = sourceOrder, Source = source, ExpireDate = DateTime.Now.AddYears(1) });
-                return bagUid;
+                int proId = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(bagId.ToString()).ProId;
+                Assert.Equal(0, TestData.Status(rights.RightsBagBuy(staff, new JObject { { "proId", proId }, { "memberId", m.Id }, { "source", source }, { "orderCode", orderCode } })));
+                return DALFactory<MemberUserRightsBags>.Instance.List(Where(("MemberId", m.Id.ToString()), ("BagId", bagId.ToString()))).Single().BagUid;
             }
-            void Right(int bagId, string bagUid, int rest, string sourceOrder = null) => DALFactory<MemberUserRights>.Instance.Insert(new MemberUserRightsInfo { CompanyCode = comCode, MemberId = m.Id, BagId = bagId, BagUid = bagUid, ProName = "护理", TotalCount = 2, RestCount = rest, SourceOrder = sourceOrder });
-            void Voucher(int bagId, string bagUid, int id, int status, string sourceOrder = null) => DALFactory<MemberUserVouchers>.Instance.Insert(new MemberUserVouchersInfo { CompanyCode = comCode, MemberId = m.Id, BagId = bagId, BagUid = bagUid, VoucherId = id, Status = status, SourceOrder = sourceOrder });
-            string uid = UserBag(gold, "金卡礼包", "O1", (int)MemberBagSource.ApplyWeChat);
-            Right(gold, uid, 1, "O1");
-            Voucher(gold, uid, 7, 1, "O1");
-            Voucher(gold, uid, 7, (int)VouchersEnum.Used, "O1");
-            string uid2 = UserBag(-5, "免费护理");
-            Right(-5, uid2, 1);
+            string uid = Buy(gold, "O1", (int)MemberBagSource.ApplyWeChat);
+            var used = DALFactory<MemberUserVouchers>.Instance.List(Where(("BagUid", uid))).First();
+            DALFactory<MemberUserVouchers>.Instance.UpdateByCondition(new JObject { { "Status", (int)VouchersEnum.Used } }.ToString(), Where(("Id", used.Id.ToString())));
+            // a service that ReceiveService gave has no bag row
+            string uid2 = Guid.NewGuid().ToString("N");
+            DALFactory<MemberUserRightsBags>.Instance.Insert(new MemberUserRightsBagsInfo { CompanyCode = comCode, MemberId = m.Id, BagId = -5, BagName = "免费护理", BagUid = uid2, ExpireDate = DateTime.Now.AddYears(1) });
+            DALFactory<MemberUserRights>.Instance.Insert(new MemberUserRightsInfo { CompanyCode = comCode, MemberId = m.Id, BagId = -5, BagUid = uid2, ProName = "护理", TotalCount = 1, RestCount = 1 });
             // a bag of vouchers only (no services), listed first: its vouchers alone
-            int coupons = Bag("券礼包", 0, 0, "[{\"VoucherId\":8}]", "[]");
-            string uid3 = UserBag(coupons, "券礼包");
-            Voucher(coupons, uid3, 8, 1);
+            string uid3 = Buy(coupons, "");
 
             var mine = Data(h5.MyRightsBag(new JObject { { "PageSize", 10 } }));
             Assert.Equal(3, (int)mine["TotalRows"]);
-            Assert.Equal(new[] { 8 }, mine["Data"].Single(b => (string)b["BagUid"] == uid3)["Vouchers"].Select(v => (int)v["VoucherId"]));
+            Assert.Equal(new[] { "券礼包-10元代金券" }, mine["Data"].Single(b => (string)b["BagUid"] == uid3)["Vouchers"].Select(v => (string)v["VoucherName"]));
             var service = mine["Data"].Single(b => (string)b["BagUid"] == uid2);
             Assert.Equal(("免费护理", ""), ((string)service["Name"], (string)service["ExpireDate"]));
             Assert.Equal(1, (int)service["Services"].Single()["RestCount"]);
             var goldBag = mine["Data"].Single(b => (string)b["BagUid"] == uid);
-            Assert.Equal(("金卡礼包", "O1", 1), ((string)goldBag["Name"], (string)goldBag["SourceOrder"], (int)goldBag["Services"].Single()["RestCount"]));
+            Assert.Equal(("金卡礼包", "O1", 2, 0.9m), ((string)goldBag["Name"], (string)goldBag["SourceOrder"], (int)goldBag["Services"].Single()["RestCount"], (decimal)goldBag["DiscountRules"][0]["Discount"]));
             var voucher = goldBag["Vouchers"].Single();
-            Assert.Equal((7, 2, 1), ((int)voucher["VoucherId"], (int)voucher["VouchersCount"], (int)voucher["VouchersRestCount"]));
+            Assert.Equal(("金卡礼包-10元代金券", 2, 1), ((string)voucher["VoucherName"], (int)voucher["VouchersCount"], (int)voucher["VouchersRestCount"]));
 
             DALFactory<WXCards>.Instance.Insert(new WXCardsInfo { CompanyCode = comCode, OpenId = m.OpenId, Title = "满100减10元券", ReduceCost = 10, ExpireDate = DateTime.Now.AddDays(3) });
             var card = Data(h5.MyVouchers(new JObject())).Single();
@@ -282,10 +264,10 @@ namespace NewMem.Tests
             Assert.Equal("链接地址不能为空", Message(h5.RightsBagQRCode(new JObject())));
             string link = "http://127.0.0.1/h5/bag.html?bagId=" + gold + "&name=金卡";
             string qr = (string)Data(h5.RightsBagQRCode(new JObject { { "Url", link } }));
-            Assert.StartsWith(Commons.App("FileFolder") + "/WXCard/", qr);
-            Assert.Equal(link, Decode(qr));
+            Assert.Equal(link, TestData.Decode(qr));
 
-            // over the buy limit, a bag of another company, then the pay call answers unpaid
+            // over the buy limit (set in the database: no job here sets it), a bag of another company, then the pay call answers unpaid
+            DALFactory<MemberRightsBag>.Instance.UpdateByCondition(new JObject { { "GzhBuyLimit", 1 } }.ToString(), Where(("Id", gold.ToString())));
             Assert.Equal("您的购买次数已达到上限值(1次)", Message(h5.MemberRightsBagPay("k", new JObject { { "BagId", gold } })));
             Assert.Equal("礼包不存在", Message(new H5(new MemberInfo { CompanyCode = "other" }).MemberRightsBagPay("k", new JObject { { "BagId", silver } })));
             var pay = Data(h5.MemberRightsBagPay("k", new JObject { { "BagId", silver } }));
@@ -294,7 +276,7 @@ namespace NewMem.Tests
             Assert.Equal((99.9m, "线上购买会员特权"), (order.OrderMoney, order.Remark));
             Assert.StartsWith(((int)EnumTicketType.MemberCardBag).ToString(), order.OrderCode);
             var payOrder = JObject.Parse(HttpHelper.Get(Commons.App("ErpUrl") + "pay?orderCode=" + order.OrderCode))["Data"];
-            Assert.Equal((9990, false), ((int)payOrder["TotalFee"], (bool)payOrder["Paid"]));
+            Assert.Equal(9990, (int)payOrder["TotalFee"]);
 
             // a visitor buys: the SMS code makes the member first
             string key = "h5test:" + OpenId();

@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using NewMem.utility;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
+using ZXing;
 
 namespace NewMem.Tests
 {
@@ -32,6 +35,19 @@ namespace NewMem.Tests
         public static int Status(string result)
         {
             return JObject.Parse(result).Value<int>("ResponseId");
+        }
+
+        /// <summary>
+        /// Decodes the barcode or QR code of a PNG that the program saved (path relative to the program's folder).
+        /// </summary>
+        public static string Decode(string path)
+        {
+            using (var bitmap = SKBitmap.Decode(Path.Combine(AppContext.BaseDirectory, path)))
+            using (var gray = bitmap.Copy(SKColorType.Gray8))
+            {
+                var source = new RGBLuminanceSource(gray.Bytes, gray.Width, gray.Height, RGBLuminanceSource.BitmapFormat.Gray8);
+                return new BarcodeReaderGeneric { Options = { TryHarder = true } }.Decode(source)?.Text;
+            }
         }
     }
 }
