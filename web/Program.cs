@@ -6,7 +6,10 @@
 //   X-Company-Code  the caller's company
 //   X-Staff-Id      a staff user of that company, found in the platform's staff list (SyncFrom.GetLoginUsers)
 //   X-Member-Id     a member, loaded from the Member table; it must belong to X-Company-Code
-//   X-Session-Key   the H5 session key
+//   X-Session-Key   the H5 session key; without X-Member-Id, the H5 member is the one in that session
+//   X-Open-Id       the WeChat sign-in stand-in (the real one is WeChat's page authorisation): when the
+//                   session is empty, the company's member with this OpenId, else a visitor (member Id 0)
+//                   whose staff (KFId) is X-Staff-Id, is signed in and written to the session
 // A method that needs what the headers don't give answers 401.
 
 using System;
@@ -23,6 +26,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using NewMem.Cache;
 using NewMem.DAL;
 using NewMem.Model;
 using NewMem.Sync;
@@ -110,7 +114,7 @@ namespace NewMem.Web
         }
 
         /// <summary>
-        /// 类的公开实例方法中名为 name 的(不分大小写),参数多的在前
+        /// 类的公开实例方法中名为 name 的(不分大小写),参数多的在前,一样多时可选参数少的在前
         /// </summary>
         private static List<MethodInfo> FindMethods(Type type, string name)
         {
@@ -118,6 +122,7 @@ namespace NewMem.Web
                 .Where(m => !m.IsSpecialName && !m.ContainsGenericParameters && m.DeclaringType != typeof(object)
                     && string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(m => m.GetParameters().Length)
+                .ThenBy(m => m.GetParameters().Count(p => p.HasDefaultValue))
                 .ToList();
         }
 
@@ -164,8 +169,9 @@ namespace NewMem.Web
             JToken field = body.GetValue(name, StringComparison.OrdinalIgnoreCase);
             if (field != null)
                 return Convert(field, type, name);
-            // 类类型(如 ImMsgRecordInfo)取整个请求体
-            if (type.IsClass && type != typeof(string) && !type.IsAbstract && !typeof(IEnumerable).IsAssignableFrom(type))
+            // 类类型(如 ImMsgRecordInfo)取整个请求体,须请求体为空或含该类的属性
+            if (type.IsClass && type != typeof(string) && !type.IsAbstract && !typeof(IEnumerable).IsAssignableFrom(type)
+                && (!body.HasValues || body.Properties().Any(f => type.GetProperty(f.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase) != null)))
                 return Convert(body, type, name);
             if (p.HasDefaultValue)
                 return p.DefaultValue;
@@ -232,7 +238,7 @@ namespace NewMem.Web
         public UserInfo User => user ??= LoadUser();
 
         /// <summary>
-        /// 登录的会员: X-Member-Id,须属于 X-Company-Code
+        /// 登录的会员: X-Member-Id,或H5会话里的会员,须属于 X-Company-Code
         /// </summary>
         public MemberInfo Member => member ??= LoadMember();
 
@@ -258,12 +264,47 @@ namespace NewMem.Web
         private MemberInfo LoadMember()
         {
             string companyCode = CompanyCode;
-            string id = Header("X-Member-Id") ?? throw Unauthorized("no X-Member-Id");
+            string id = Header("X-Member-Id");
+            if (id == null)
+                return LoadSession(companyCode);
             MemberInfo m = int.TryParse(id, out int memberId)
                 ? DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(memberId.ToString())
                 : null;
             if (m == null || m.CompanyCode != companyCode)
                 throw Unauthorized("member " + id + " not found in company " + companyCode);
+            return m;
+        }
+
+        private MemberInfo LoadSession(string companyCode)
+        {
+            if (Header("X-Session-Key") == null)
+                throw Unauthorized("no X-Member-Id or X-Session-Key");
+            MemberInfo m = RedisForH5User.GetH5UserFromRedis(SessionKey) ?? SignInWithOpenId(companyCode);
+            if (m == null || m.CompanyCode != companyCode)
+                throw Unauthorized("no H5 member of company " + companyCode);
+            return m;
+        }
+
+        /// <summary>
+        /// 微信网页授权登录的替身: X-Open-Id 不做校验;公司里有该OpenId的会员即登录,否则为访客,
+        /// X-Staff-Id 的店员(带访客来的链接)为其客服;写入H5会话
+        /// </summary>
+        private MemberInfo SignInWithOpenId(string companyCode)
+        {
+            string openId = Header("X-Open-Id");
+            if (openId == null)
+                return null;
+            var condition = new SearchCondition();
+            condition.AddCondition("CompanyCode", companyCode, OperateType.Equal);
+            condition.AddCondition("OpenId", openId, OperateType.Equal);
+            MemberInfo m = DALFactory<NewMem.DAL.Member>.Instance.FindByCondition(condition.ConditionStr)
+                ?? new MemberInfo { Id = 0, CompanyCode = companyCode, OpenId = openId };
+            if (m.Id == 0 && Header("X-Staff-Id") != null)
+            {
+                m.KFId = User.Id;
+                m.KFName = User.Real;
+            }
+            RedisForH5User.SetH5UserFromRedis(SessionKey, m);
             return m;
         }
 

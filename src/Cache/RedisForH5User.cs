@@ -16,5 +16,14 @@ namespace NewMem.Cache
         {
             return RedisHelper.Db.StringSet(key, JsonConvert.SerializeObject(member), TimeSpan.FromDays(1));
         }
+
+        /// <summary>
+        /// 读出登录会员,没有时为null
+        /// </summary>
+        public static MemberInfo GetH5UserFromRedis(string key)
+        {
+            string json = RedisHelper.Db.StringGet(key);
+            return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<MemberInfo>(json);
+        }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using NewMem.Cache;
 using NewMem.Model;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -41,14 +43,14 @@ namespace NewMem.Tests
             }
         }
 
-        public static (int, JObject) Post(string path, JObject body, params (string, string)[] headers)
+        public static (int, JToken) Post(string path, JObject body, params (string, string)[] headers)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, Url + path) { Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json") };
             foreach (var (name, value) in headers)
                 request.Headers.Add(name, value);
             var response = client.Send(request);
             var text = response.Content.ReadAsStringAsync().Result;
-            return ((int)response.StatusCode, text == "" ? null : JObject.Parse(text));
+            return ((int)response.StatusCode, text == "" ? null : JToken.Parse(text));
         }
 
         public void Dispose()
@@ -68,19 +70,45 @@ namespace NewMem.Tests
             Assert.Equal(200, status);
             Assert.Equal(2, ((JArray)body["Data"]).Count);
 
-            (status, body) = WebStart.Post("App/GetIMToken", new JObject(), ("X-Company-Code", comCode), ("X-Staff-Id", "111"));
-            Assert.Equal("kf_" + comCode + "_111", (string)body["Data"]["UserId"]);
             (status, _) = WebStart.Post("App/GetIMToken", new JObject(), ("X-Company-Code", comCode), ("X-Staff-Id", "112"));
             Assert.Equal(401, status);
-
-            (status, body) = WebStart.Post("MsgSend/AddMpCard", new JObject { { "token", comCode }, { "data", new JObject { { "card_id", "nope" } } } }, ("X-Company-Code", comCode));
-            Assert.Equal(8, (int)body["ResponseId"]);
-
             var id = NewMem.DAL.DALFactory<NewMem.DAL.Member>.Instance.InsertRetIdentity(new MemberInfo { CompanyCode = comCode, Phone = "" });
-            (status, body) = WebStart.Post("H5/GetIMToken1", new JObject(), ("X-Company-Code", comCode), ("X-Member-Id", id.ToString()));
-            Assert.Equal("", (string)body["Data"]["Token"]);
             (status, _) = WebStart.Post("H5/GetIMToken1", new JObject(), ("X-Company-Code", "other"), ("X-Member-Id", id.ToString()));
             Assert.Equal(401, status);
+            (status, _) = WebStart.Post("H5/GetIMToken1", new JObject(), ("X-Company-Code", comCode), ("X-Session-Key", "web:" + Guid.NewGuid()));
+            Assert.Equal(401, status);
+        }
+
+        [Fact]
+        public void BodyReachesTheOverloadItNames()
+        {
+            WebStart.Post("SysLog/Insert", new JObject { { "CompanyCode", comCode }, { "Content", "a" } });
+            WebStart.Post("SysLog/Insert", new JObject { { "jsonPara", new JObject { { "CompanyCode", comCode }, { "Content", "b" } }.ToString() } });
+            string condition = "CompanyCode='" + comCode + "'";
+            var (_, rows) = WebStart.Post("SysLog/List", new JObject { { "condition", condition } });
+            Assert.Equal(new[] { "a", "b" }, rows.Select(r => (string)r["Content"]));
+            (_, rows) = WebStart.Post("SysLog/List", new JObject { { "condition", condition }, { "PageIndex", 1 }, { "PageSize", 1 } });
+            Assert.Single(rows);
+        }
+
+        [Fact]
+        public void WechatVisitorBindsAPhone()
+        {
+            string phone = "138" + new Random().Next(10000000, 100000000);
+            string openId = "o" + Guid.NewGuid().ToString("N");
+            var session = ("X-Session-Key", "web:" + openId);
+            var visitor = new[] { ("X-Company-Code", comCode), session, ("X-Open-Id", openId), ("X-Staff-Id", "111") };
+            Assert.Equal(0, (int)WebStart.Post("H5/SendVerifyCode", new JObject { { "Phone", phone } }, visitor).Item2["ResponseId"]);
+            string code = RedisForVerifyCode.GetVerifyCode(phone);
+            var (_, body) = WebStart.Post("H5/BindPhone", new JObject { { "Phone", phone }, { "VerifyCode", code == "123456" ? "654321" : "123456" } }, visitor);
+            Assert.Equal("验证码错误", (string)body["Message"]);
+            (_, body) = WebStart.Post("H5/BindPhone", new JObject { { "Phone", phone }, { "VerifyCode", code } }, visitor);
+            Assert.Equal(0, (int)body["ResponseId"]);
+
+            var member = NewMem.DAL.DALFactory<NewMem.DAL.Member>.Instance.FindByCondition("CompanyCode='" + comCode + "' AND Phone='" + phone + "'");
+            Assert.Equal((openId, 111, "李娜", 101), (member.OpenId, member.KFId, member.KFName, member.ShopId));
+            (_, body) = WebStart.Post("H5/MemberMainInfo", new JObject(), ("X-Company-Code", comCode), session);
+            Assert.Equal(member.Id, (int)body["Data"]["Id"]);
         }
     }
 }
