@@ -59,9 +59,6 @@ namespace Stubs
         public static readonly List<JsonObject> TmpMsgs = new();
         public static readonly Dictionary<string, JsonObject> PayOrders = new();   // by OrderCode
         public static readonly Dictionary<string, Material> Media = new();         // by media_id
-        public static readonly Dictionary<string, (byte[] Bytes, string Type)> Files = new();
-        public static readonly List<JsonObject> MassSends = new();
-        public static readonly List<JsonObject> Sms = new();
         public static readonly Dictionary<string, string> ImTokens = new();        // userId -> token
         static int nextId;
         static long nextMsgId = 3_000_000_000L;

@@ -1,5 +1,5 @@
-// Stand-in for the SMS gateway and the IM cloud, which can't be had here: sends are recorded (and can be
-// read back), IM user tokens are issued once per user id.
+// Stand-in for the SMS gateway and the IM cloud, which can't be had here: a send to a well-formed phone
+// succeeds, IM user tokens are issued once per user id.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -16,29 +16,9 @@ namespace Stubs
             {
                 var b = await H.Body(req);
                 if (b is not JsonObject o) return H.Json(new JsonObject { ["ResponseID"] = 1, ["Message"] = "参数错误" });
-                var phone = H.S(o["Phone"]);
-                if (!Regex.IsMatch(phone, @"^\d{11}$")) return H.Json(new JsonObject { ["ResponseID"] = 1, ["Message"] = "手机号错误" });
-                lock (L)
-                {
-                    var rec = new JsonObject
-                    {
-                        ["Id"] = State.NextId(), ["Phone"] = phone, ["Tpl"] = o["Tpl"]?.DeepClone(), ["TplId"] = o["TplId"]?.DeepClone(),
-                        ["Para"] = o["Para"]?.DeepClone(), ["CompanyCode"] = o["CompanyCode"]?.DeepClone(),
-                        ["Time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                    };
-                    State.Sms.Add(rec);
-                }
+                if (!Regex.IsMatch(H.S(o["Phone"]), @"^\d{11}$")) return H.Json(new JsonObject { ["ResponseID"] = 1, ["Message"] = "手机号错误" });
                 return H.Json(new JsonObject { ["ResponseID"] = 0, ["Message"] = "发送成功" });
             });
-            app.MapGet("/sms/sent", (string phone) =>
-            {
-                lock (L)
-                {
-                    var list = State.Sms.Where(x => string.IsNullOrEmpty(phone) || H.S(x["Phone"]) == phone).Select(x => x.DeepClone()).ToArray();
-                    return H.Json(new JsonObject { ["ResponseID"] = 0, ["Data"] = new JsonArray(list) });
-                }
-            });
-
             // 24. IM user token
             app.MapPost("/im/user/getToken.json", async (HttpRequest req) =>
             {

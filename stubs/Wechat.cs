@@ -11,15 +11,8 @@ namespace Stubs
         static IResult NoMedia() => Err(40007, "invalid media_id");
         static IResult NoCard() => Err(40056, "invalid card id");
 
-        /// <summary>Stores an uploaded file and gives the address it is served at.</summary>
-        static async Task<string> SaveFile(HttpRequest req, IFormFile f)
-        {
-            using var ms = new MemoryStream();
-            await f.CopyToAsync(ms);
-            var id = H.Hex(16) + Path.GetExtension(f.FileName ?? "").ToLowerInvariant();
-            lock (State.L) State.Files[id] = (ms.ToArray(), string.IsNullOrEmpty(f.ContentType) ? "application/octet-stream" : f.ContentType);
-            return H.Base(req) + "/wx/file/" + id;
-        }
+        /// <summary>The address an uploaded file is given (the file itself is not kept).</summary>
+        static string FileUrl(HttpRequest req, IFormFile f) => H.Base(req) + "/wx/file/" + H.Hex(16) + Path.GetExtension(f.FileName ?? "").ToLowerInvariant();
 
         static async Task<IFormFile> Media(HttpRequest req)
         {
@@ -67,7 +60,7 @@ namespace Stubs
                 if (type is not ("image" or "voice" or "video" or "thumb")) return Err(40004, "invalid media type");
                 var f = await Media(req);
                 if (f == null) return Err(41005, "media data missing");
-                var url = await SaveFile(req, f);
+                var url = FileUrl(req, f);
                 var mediaId = H.Rand(32);
                 lock (L) State.Media[mediaId] = new Material { Company = code, Kind = type, Url = url };
                 return H.Json(new JsonObject { ["media_id"] = mediaId, ["url"] = url });
@@ -79,7 +72,7 @@ namespace Stubs
                 lock (L) if (State.ByAccessToken(access_token) == null) return BadToken();
                 var f = await Media(req);
                 if (f == null) return Err(41005, "media data missing");
-                return H.Json(new JsonObject { ["url"] = await SaveFile(req, f) });
+                return H.Json(new JsonObject { ["url"] = FileUrl(req, f) });
             }).DisableAntiforgery();
 
             // 19. news material
@@ -162,30 +155,10 @@ namespace Stubs
                         default:
                             return Err(40008, "invalid message type");
                     }
-                    var msgId = State.NextMsgId();
-                    var rec = o.DeepClone().AsObject();
-                    rec["msg_id"] = msgId;
-                    rec["CompanyCode"] = c.Code;
-                    State.MassSends.Add(rec);
-                    return H.Json(new JsonObject { ["errcode"] = 0, ["errmsg"] = "send job submission success", ["msg_id"] = msgId });
+                    return H.Json(new JsonObject { ["errcode"] = 0, ["errmsg"] = "send job submission success", ["msg_id"] = State.NextMsgId() });
                 }
             });
 
-            // what the urls above point at: uploaded files and news articles
-            app.MapGet("/wx/file/{id}", (string id) =>
-            {
-                lock (L) return State.Files.TryGetValue(id, out var f) ? Results.Bytes(f.Bytes, f.Type) : Results.NotFound();
-            });
-            app.MapGet("/wx/news/{mediaId}/{i:int}", (string mediaId, int i) =>
-            {
-                lock (L)
-                {
-                    if (!State.Media.TryGetValue(mediaId, out var m) || m.Kind != "news" || i < 0 || i >= m.Articles.Count) return Results.NotFound();
-                    var a = m.Articles[i];
-                    var title = System.Net.WebUtility.HtmlEncode(H.S(a?["title"]));
-                    return Results.Content($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{title}</title></head><body><h1>{title}</h1>{H.S(a?["content"])}</body></html>", "text/html; charset=utf-8");
-                }
-            });
         }
     }
 }

@@ -6,7 +6,6 @@ namespace NewMem.IM.methods
     public class TokenResult
     {
         public int code { get; set; }
-        public string userId { get; set; }
         public string token { get; set; }
         public string errorMessage { get; set; }
 

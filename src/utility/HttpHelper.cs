@@ -17,9 +17,9 @@ namespace NewMem.utility
             return Send(new HttpRequestMessage(HttpMethod.Get, url));
         }
 
-        public static string Post(string url, string json, Dictionary<string, string> headers = null)
+        public static string Post(string url, string json)
         {
-            return Post(url, new StringContent(json, Encoding.UTF8, "application/json"), headers);
+            return Post(url, new StringContent(json, Encoding.UTF8, "application/json"));
         }
 
         /// <summary>

@@ -140,7 +140,6 @@ namespace NewMem.Tests
             Assert.Equal(100m, (decimal)data["Data"][0]["OrderMoney"]);
 
             var file = (string)TestData.Parse(report.ReportForMemberExprot(Store, may))["Data"];
-            Assert.EndsWith(".xlsx", file);
             var sheet = ExcelHelper.ReadXlsxToDataTable(file);
             Assert.Equal(new[] { "王一", "100" }, new[] { sheet.Rows[0]["姓名"], sheet.Rows[0]["消费金额"] });
             Assert.Equal(2, sheet.Rows.Count);

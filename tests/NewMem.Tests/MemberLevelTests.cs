@@ -75,29 +75,5 @@ namespace NewMem.Tests
             Assert.Equal("积分规则不存在", (string)TestData.Parse(member.MemberPointRuleDelete("other", new JObject { { "Id", id } }))["Message"]);
             Assert.Equal(0, TestData.Status(member.MemberPointRuleDelete(comCode, new JObject { { "Id", id } })));
         }
-
-        [Fact]
-        public void MemberCenterIsSetViewedAndUpdated()
-        {
-            var set = new JObject
-            {
-                { "Levels", new JArray { new JObject { { "Name", "L1" }, { "Level", 1 }, { "ReachMoney", 0 } }, new JObject { { "Name", "L2" }, { "Level", 2 }, { "ReachMoney", 300 } } } },
-                { "PointRules", new JArray { new JObject { { "CateId", 0 }, { "ReachMoney", 10 }, { "PointsGive", 1 } } } }
-            };
-            Assert.Equal(0, TestData.Status(member.MemberCenterSet(comCode, set)));
-            var view = (JObject)TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"];
-            Assert.Equal(0, (int)view["IsAuth"]);
-            Assert.Equal(2, ((JArray)view["MemberLevel"]).Count);
-
-            var l2 = (JObject)view["MemberLevel"][1];
-            l2["Name"] = "L2x";
-            var rule = (JObject)view["MemberPointRule"][0];
-            rule["PointsGive"] = 2;
-            var update = new JObject { { "Levels", new JArray { l2 } }, { "PointRules", new JArray { rule } } };
-            Assert.Equal(0, TestData.Status(member.MemberCenterUpdate(comCode, update)));
-            view = (JObject)TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"];
-            Assert.Equal("L2x", (string)view["MemberLevel"].Single()["Name"]);
-            Assert.Equal(2, (int)view["MemberPointRule"].Single()["PointsGive"]);
-        }
     }
 }

@@ -30,17 +30,20 @@ namespace NewMem.Tests
 
             var set = new JObject
             {
-                { "Levels", new JArray() },
+                { "Levels", new JArray { new JObject { { "Name", "L1" }, { "Level", 1 }, { "ReachMoney", 0 } } } },
                 { "PointRules", new JArray { new JObject { { "CateId", 120 }, { "CateName", "护肤" }, { "ReachMoney", 10 }, { "PointsGive", 1 } } } }
             };
             Assert.Equal(0, TestData.Status(member.MemberCenterSet(comCode, set)));
-            var rule = (JObject)TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"]["MemberPointRule"][0];
+            var view = TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"];
+            var rule = (JObject)view["MemberPointRule"][0];
             Assert.Equal("121,123,122", (string)rule["Cates"]);
 
+            var level = (JObject)view["MemberLevel"].Single();
+            level["Name"] = "L1x";
             rule["CateId"] = 124;
-            Assert.Equal(0, TestData.Status(member.MemberCenterUpdate(comCode, new JObject { { "Levels", new JArray() }, { "PointRules", new JArray { rule } } })));
-            rule = (JObject)TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"]["MemberPointRule"][0];
-            Assert.Equal("125", (string)rule["Cates"]);
+            Assert.Equal(0, TestData.Status(member.MemberCenterUpdate(comCode, new JObject { { "Levels", new JArray { level } }, { "PointRules", new JArray { rule } } })));
+            view = TestData.Parse(member.MemberCenterView(comCode, new JObject()))["Data"];
+            Assert.Equal(("L1x", "125"), ((string)view["MemberLevel"].Single()["Name"], (string)view["MemberPointRule"][0]["Cates"]));
         }
 
         [Fact]
