@@ -11,6 +11,16 @@ namespace Stubs
     {
         static IResult Ok(JsonNode data) => H.Json(new JsonObject { ["ResponseId"] = 0, ["Message"] = "", ["Data"] = data });
         static IResult No(string msg, JsonNode data = null) => H.Json(new JsonObject { ["ResponseId"] = 1, ["Message"] = msg, ["Data"] = data });
+
+        /// <summary>A company's records of a list (orders, template messages).</summary>
+        static IResult OfCompany(List<JsonObject> list, string companyCode)
+        {
+            lock (State.L)
+            {
+                if (State.ByCode(companyCode) == null) return No(NoCompany);
+                return Ok(new JsonArray(list.Where(x => H.S(x["CompanyCode"]) == companyCode).Select(x => x.DeepClone()).ToArray()));
+            }
+        }
         const string NoCompany = "公司不存在";
 
         public static void MapErp(this WebApplication app)
@@ -178,14 +188,7 @@ namespace Stubs
                     return Ok(orderCode);
                 }
             });
-            app.MapGet("/erp/orders", (string companyCode) =>
-            {
-                lock (L)
-                {
-                    if (State.ByCode(companyCode) == null) return No(NoCompany);
-                    return Ok(new JsonArray(State.Orders.Where(x => H.S(x["CompanyCode"]) == companyCode).Select(x => x.DeepClone()).ToArray()));
-                }
-            });
+            app.MapGet("/erp/orders", (string companyCode) => OfCompany(State.Orders, companyCode));
 
             // 13. template messages: recorded with an Id
             app.MapPost("/erp/tmpMsgs", async (HttpRequest req) =>
@@ -203,14 +206,7 @@ namespace Stubs
                     return Ok(id);
                 }
             });
-            app.MapGet("/erp/tmpMsgs", (string companyCode) =>
-            {
-                lock (L)
-                {
-                    if (State.ByCode(companyCode) == null) return No(NoCompany);
-                    return Ok(new JsonArray(State.TmpMsgs.Where(x => H.S(x["CompanyCode"]) == companyCode).Select(x => x.DeepClone()).ToArray()));
-                }
-            });
+            app.MapGet("/erp/tmpMsgs", (string companyCode) => OfCompany(State.TmpMsgs, companyCode));
 
             // 14. pay: billing stand-in, the pay order stays unpaid
             app.MapPost("/erp/pay", async (HttpRequest req) =>

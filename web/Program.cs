@@ -277,8 +277,6 @@ namespace NewMem.Web
 
         private MemberInfo LoadSession(string companyCode)
         {
-            if (Header("X-Session-Key") == null)
-                throw Unauthorized("no X-Member-Id or X-Session-Key");
             MemberInfo m = RedisForH5User.GetH5UserFromRedis(SessionKey) ?? SignInWithOpenId(companyCode);
             if (m == null || m.CompanyCode != companyCode)
                 throw Unauthorized("no H5 member of company " + companyCode);
