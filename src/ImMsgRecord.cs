@@ -49,16 +49,14 @@ namespace NewMem.BLL
                     {
                         var _sql = new SearchCondition();
                         _sql.AddCondition("CompanyCode", comCode);
-                        // Both ids use OrLike on "FromId|ToId", so a record matches when either
-                        // column contains either id. Because this is a LIKE match, id 12 also
-                        // matches 123.
-                        _sql.AddCondition("FromId|ToId", msg.FromId, OperateType.OrLike);
-                        _sql.AddCondition("FromId|ToId", msg.ToId, OperateType.OrLike);
-                        // The auto-reply is sent only when no record between these two ids exists
-                        // that is 6 or more hours old, counted in whole hours by DATEDIFF. For
-                        // example, a record from 5 hours 59 minutes ago does not count, so it does
-                        // not stop the send.
-                        _sql.AddCondition("DATEDIFF(HOUR,DateAdded,GETDATE())", "6", OperateType.GreaterOrEqualThan);
+                        // A record belongs to these two when its sender and receiver are both one
+                        // of the two user ids, in either direction.
+                        _sql.AddCondition("fromUserId", msg.fromUserId + "," + msg.toUserId, OperateType.包含);
+                        _sql.AddCondition("toUserId", msg.fromUserId + "," + msg.toUserId, OperateType.包含);
+                        // The auto-reply is sent only when no record between these two ids is
+                        // less than 6 hours old, counted in whole hours by DATEDIFF. For example,
+                        // a record from 5 hours 59 minutes ago stops the send.
+                        _sql.AddCondition("DATEDIFF(HOUR,DateAdded,GETDATE())", "6", OperateType.小于);
                         var _executeHi = DALFactory<NewMem.DAL.ImMsgRecord>.Instance.Exist(_sql.ConditionStr);
                         if (!_executeHi)
                         {

@@ -42,25 +42,28 @@ namespace NewMem.Tests
         [Fact]
         public void PushedMessagesAreStoredAndAStaffReplyNotifiesTheMember()
         {
-            int m1 = NewMember("会员甲"), m2 = NewMember("会员乙");
+            int m1 = NewMember("会员甲"), m2 = NewMember("会员乙"), m3 = NewMember("会员丙");
+            // 两人之间只有6小时前的记录,店员与别的会员刚聊过:店员再发消息通知会员
             Record(Kf(111), Wx(m1), "早上好", DateTime.Now.AddHours(-7));
+            Record(Kf(111), Wx(m3), "刚聊过", DateTime.Now.AddMinutes(-5));
+            Assert.Equal(0, TestData.Status(Push(Kf(111), Wx(m1), "RC:TxtMsg", new JObject { { "content", "在吗" } })));
             Assert.Equal(0, TestData.Status(Push(Wx(m1), Kf(111), "RC:TxtMsg", new JObject { { "content", "你好" } })));
-            // 两人之间已有6小时前的记录,店员再回复不再通知
+            // 6小时内已有记录,店员再回复不再通知
             Assert.Equal(0, TestData.Status(Push(Kf(111), Wx(m1), "RC:ImgMsg", new JObject { { "imageUri", "http://img/a.jpg" }, { "content", "base64" } })));
             Assert.Equal(0, TestData.Status(Push(Kf(113), Wx(m2), "RC:TxtMsg", new JObject { { "content", "欢迎" } })));
+            Assert.Equal(0, TestData.Status(Push(Kf(113), Wx(m2), "RC:TxtMsg", new JObject { { "content", "再见" } })));
             Assert.Equal((int)StatusEnum.程序出错, TestData.Status(Push("kf111", Wx(m1), "RC:TxtMsg", new JObject { { "content", "x" } })));
 
             JArray notices = null;
-            for (int i = 0; i < 50 && (notices == null || notices.Count == 0); i++, Thread.Sleep(100))
+            for (int i = 0; i < 50 && (notices == null || notices.Count < 2); i++, Thread.Sleep(100))
                 notices = (JArray)TestData.Parse(HttpHelper.Get(Commons.App("ErpUrl") + "tmpMsgs?companyCode=" + comCode))["Data"];
-            var notice = (JObject)Assert.Single(notices);
-            Assert.Equal("SendReplyMessage", (string)notice["Type"]);
-            Assert.Equal(m2, (int)notice["MemberId"]);
+            Assert.All(notices, n => Assert.Equal("SendReplyMessage", (string)n["Type"]));
+            Assert.Equal(new[] { m1, m2 }, notices.Select(n => (int)n["MemberId"]).OrderBy(id => id));
 
             var chat = (JArray)TestData.Parse(bll.ImMsgRecord4H5(new MemberInfo { Id = m1, CompanyCode = comCode, KFId = 111 }))["Data"];
-            Assert.Equal(new[] { "早上好", "你好", "http://img/a.jpg" }, chat.Select(r => (string)JObject.Parse((string)r["content"])["content"]));
-            Assert.Equal(new[] { "111", m1.ToString(), "111" }, chat.Select(r => (string)r["FromId"]));
-            Assert.Equal(DateTime.Today, ((DateTime)chat[1]["DateAdded"]).Date);
+            Assert.Equal(new[] { "早上好", "在吗", "你好", "http://img/a.jpg" }, chat.Select(r => (string)JObject.Parse((string)r["content"])["content"]));
+            Assert.Equal(new[] { "111", "111", m1.ToString(), "111" }, chat.Select(r => (string)r["FromId"]));
+            Assert.Equal(DateTime.Today, ((DateTime)chat[2]["DateAdded"]).Date);
         }
 
         [Fact]
