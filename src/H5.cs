@@ -98,6 +98,7 @@ namespace NewMem.BLL
 
                 SearchCondition c = new SearchCondition();
                 c.AddCondition("OrderCode", orderCode, OperateType.Equal);
+                c.AddCondition("MemberId", _memberInfo.Id.ToString(), OperateType.Equal);
                 MemberOrderProofInfo orderInfo = DALFactory<MemberOrderProof>.Instance.FindByCondition(c.ConditionStr);
                 if (orderInfo != null)
                 {
@@ -150,6 +151,7 @@ namespace NewMem.BLL
                 string orderCode = jsonPara.GetValueExt("OrderCode");
                 SearchCondition c = new SearchCondition();
                 c.AddCondition("OrderCode", orderCode, OperateType.Equal);
+                c.AddCondition("MemberId", _memberInfo.Id.ToString(), OperateType.Equal);
                 MemberConsumeHistoryInfo orderInfo = DALFactory<MemberConsumeHistory>.Instance.FindByCondition(c.ConditionStr);
                 if (orderInfo != null)
                 {
@@ -323,7 +325,7 @@ namespace NewMem.BLL
                             {"OrderMoney",item.OrderMoney},
                             {"Source",item.Source==(int)OrderSourceEnum.AddFromYoudian?"线上订单":item.Source.ToString()},
                             {"ShopName",item.ShopName},
-                            {"Details",JArray.Parse(item.Details)}
+                            {"Details",item.Details == "" ? new JArray() : JArray.Parse(item.Details)}
                         });
                     }
                 }
@@ -1032,7 +1034,11 @@ namespace NewMem.BLL
                 whereParam.AddCondition("OpenId", openId, OperateType.Equal);
                 whereParam.AddCondition("CompanyCode", _memberInfo.CompanyCode, OperateType.Equal);
                 var member = DALFactory<NewMem.DAL.Member>.Instance.List(whereParam.ConditionStr).OrderBy(u => u.Id).FirstOrDefault();
-
+                if (member == null)
+                {
+                    resultMessage.Data = JObject.Parse(JsonConvert.SerializeObject(page)).SetProperty<JArray>("Data", jsondata);
+                    return JsonConvert.SerializeObject(resultMessage);
+                }
 
 
                 whereParam = new SearchCondition();

@@ -32,7 +32,7 @@ namespace NewMem.BLL
             {
                 #region 入库
 
-                JArray levels = jsonPara.GetValueExt<JArray>("Levels", null);
+                JArray levels = jsonPara.GetValueExt<JArray>("Levels", new JArray());
                 if (levels.Count > 0)
                 {
                     foreach (JObject itm in levels)
@@ -88,7 +88,7 @@ namespace NewMem.BLL
                     }
                 }
 
-                JArray pointRules = jsonPara.GetValueExt<JArray>("PointRules", null);
+                JArray pointRules = jsonPara.GetValueExt<JArray>("PointRules", new JArray());
                 if (pointRules.Count > 0)
                 {
                     foreach (JObject itm in pointRules)
@@ -191,7 +191,7 @@ namespace NewMem.BLL
             {
                 #region 更新
 
-                JArray levels = jsonPara.GetValueExt<JArray>("Levels", null);
+                JArray levels = jsonPara.GetValueExt<JArray>("Levels", new JArray());
                 if (levels.Count > 0)
                 {
                     string ids = "";
@@ -276,7 +276,7 @@ namespace NewMem.BLL
                     }
                 }
 
-                JArray pointRules = jsonPara.GetValueExt<JArray>("PointRules", null);
+                JArray pointRules = jsonPara.GetValueExt<JArray>("PointRules", new JArray());
                 if (pointRules.Count > 0)
                 {
                     string ids = "";
@@ -563,7 +563,7 @@ namespace NewMem.BLL
                 }
                 //查询会员等级信息
                 MemberLevelInfo levelInfo = DALFactory<NewMem.DAL.MemberLevel>.Instance.FindByPrimaryKey(id);//根据Id查询会员等级详细实体
-                if (levelInfo==null)
+                if (levelInfo==null || levelInfo.CompanyCode != comCode)
                 {
                     throw new MyException("会员等级不存在或已删除");
                 }
@@ -957,7 +957,11 @@ namespace NewMem.BLL
             try
             {
                 #region 修改会员标签
-                
+                MemberTagsInfo oldTag = DALFactory<NewMem.DAL.MemberTag>.Instance.FindByPrimaryKey(tagId);
+                if (oldTag == null || oldTag.CompanyCode != comCode)
+                {
+                    return Commons.ShowMessage(StatusEnum.不存在);
+                }
                 SearchCondition s2 = new SearchCondition();
                 s2.AddCondition("Id", tagId, OperateType.不等于);
                 s2.AddCondition("CompanyCode", comCode, OperateType.等于);
@@ -1007,8 +1011,9 @@ namespace NewMem.BLL
         /// <summary>
         /// 会员标签删除
         /// </summary>
+        /// <param name="comCode"></param>
         /// <param name="jsonPara"></param>
-        public string MemberTagDelete(JObject jsonPara)
+        public string MemberTagDelete(string comCode, JObject jsonPara)
         {
             string tagIds = jsonPara.GetValueExt("Ids", "", throwEx: true);
             try
@@ -1016,6 +1021,11 @@ namespace NewMem.BLL
                 #region 删除会员标签
                 foreach (var tagId in tagIds.Split(','))
                 {
+                    MemberTagsInfo tagInfo = DALFactory<NewMem.DAL.MemberTag>.Instance.FindByPrimaryKey(tagId);
+                    if (tagInfo == null || tagInfo.CompanyCode != comCode)
+                    {
+                        continue;
+                    }
                     DALFactory<NewMem.DAL.MemberTag>.Instance.Delete(tagId);
                     SearchCondition s = new SearchCondition();
                     s.AddCondition("TagId", tagId, OperateType.等于);
@@ -1152,8 +1162,8 @@ namespace NewMem.BLL
                         {
                             joinMonths = 1; 
                         }                      
-                          var  _DateAdded = DataConvert.ToDateTime(dr["DateAdded"]);
-                        string _ChineseBirth = ChineseDate.GetChineseDateTime(_DateAdded);
+                          var  _BirthDay = DataConvert.ToDateTime(dr["BirthDay"]);
+                        string _ChineseBirth = ChineseDate.GetChineseDateTime(_BirthDay);
                         string BagName= dr["BagName"].ToString();
                         JObject obj = new JObject
                             {
@@ -1573,6 +1583,11 @@ namespace NewMem.BLL
                 #region 设置标签
                 string memberId = jsonPara.GetValueExt("Id", "", throwEx: true);
                 JArray tagsArray = jsonPara.GetValueExt<JArray>("Tags", new JArray());//标签Id字符串
+                MemberInfo memberInfo = DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(memberId);
+                if (memberInfo == null || memberInfo.CompanyCode != userInfo.CompanyCode)
+                {
+                    return Commons.ShowMessage(StatusEnum.不存在);
+                }
                 var userTag = DALFactory<NewMem.DAL.MemberUserTags>.Instance;
                 SearchCondition s1 = new SearchCondition();
                 s1.AddCondition("MemberId", memberId, OperateType.等于);
@@ -1972,6 +1987,7 @@ namespace NewMem.BLL
                     {
                         trans.Rollback();
                         Log.Error(this.GetType(), $"设置客服接口异常，参数={jsonPara}， 异常信息={ex}");
+                        throw;
                     }
                     finally
                     {
@@ -2291,9 +2307,10 @@ namespace NewMem.BLL
         /// <summary>
         /// 会员详情-变更记录（返回全部）
         /// </summary>
+        /// <param name="comCode"></param>
         /// <param name="jsonPara"></param>
         /// <returns></returns>
-        public string MemberInfo_UpdateHistory(JObject jsonPara)
+        public string MemberInfo_UpdateHistory(string comCode, JObject jsonPara)
         {
             ResultMessage resultMsg = new ResultMessage();
             JArray dataArray = new JArray();
@@ -2303,6 +2320,7 @@ namespace NewMem.BLL
             PageInfo pageInfo = new PageInfo() { PageIndex = pageIndex, PageSize = pageSize };
             SearchCondition s = new SearchCondition();
             s.AddCondition("MemberId", id.ToString(), OperateType.等于);
+            s.AddCondition("CompanyCode", comCode, OperateType.等于);
             List<MemberUpdateHistoryInfo> memberSourceList = DALFactory<NewMem.DAL.MemberUpdateHistory>.Instance.List(s.ConditionStr, pageInfo);
             if (memberSourceList.Count > 0)
             {

@@ -121,6 +121,10 @@ namespace NewMem.BLL
             else
             {
                 var oldRight = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(exchangeCode.ToString());
+                if (oldRight == null || oldRight.CompanyCode != userInfo.CompanyCode)
+                {
+                    return Commons.ShowMessage(StatusEnum.不存在);
+                }
                 try
                 {
                     condition = new SearchCondition();
@@ -213,6 +217,10 @@ namespace NewMem.BLL
                 }
 
                 var rigthBag = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(exchangeCode.ToString());
+                if (rigthBag == null || rigthBag.CompanyCode != userInfo.CompanyCode)
+                {
+                    return Commons.ShowMessage(StatusEnum.不存在);
+                }
 
                 bool success = SyncFrom.ProductDelete(userInfo.CompanyCode, rigthBag.ProId, rigthBag.Name);
                 if (!success)
@@ -660,7 +668,7 @@ namespace NewMem.BLL
                 {
                     { "ProId",proId},
                     { "ProName",rightInfo.ProName},
-                    { "ProCount",1},
+                    { "ProCount",count},
                     { "ProPrice",0},
                 });
                 var orderCode = Commons.CreateOrderCode(611);//核销演示订单
@@ -929,7 +937,7 @@ namespace NewMem.BLL
                 SearchCondition condition = new SearchCondition();
                 condition.AddCondition("Id", id.ToString(), OperateType.等于);
                 MemberInfo model = DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(id.ToString());
-                if (model == null)
+                if (model == null || model.CompanyCode != userInfo.CompanyCode)
                 {
                     return Commons.ShowMessage(StatusEnum.不存在);
                 }

@@ -9,6 +9,7 @@ namespace NewMem.Model
     {
         public int Id { get; set; }
         public string CompanyCode { get; set; }
+        public int MemberId { get; set; }
         public string OrderCode { get; set; }
         public DateTime OrderDate { get; set; }
         public decimal OrderMoney { get; set; }

@@ -83,7 +83,7 @@ namespace NewMem.Tests
             string shopCode = "S" + Guid.NewGuid().ToString("N");
             orders.Insert(new MemberConsumeHistoryInfo { CompanyCode = comCode, MemberId = m.Id, OrderCode = shopCode, OrderDate = DateTime.Now, OrderMoney = 90, Discount = 10, Status = 2, Source = 1, ShopId = 102, ShopName = "徐家汇店", UserNameAdded = "刘洋", Details = "[{\"ProName\":\"保湿面膜\"}]" });
             // listed: finished orders not from exchanges (Source 3)
-            foreach (var (status, source, details) in new[] { (2, (int)OrderSourceEnum.AddFromYoudian, "[]"), (1, 1, "[]"), (2, 3, "兑换") })
+            foreach (var (status, source, details) in new[] { (2, (int)OrderSourceEnum.AddFromYoudian, ""), (1, 1, "[]"), (2, 3, "兑换") })
                 orders.Insert(new MemberConsumeHistoryInfo { CompanyCode = comCode, MemberId = m.Id, OrderCode = source + shopCode, OrderDate = DateTime.Now, Status = status, Source = source, Details = details });
             var list = Data(h5.OrderList(new JObject()));
             Assert.Equal(300m, (decimal)list["TotalMoney"]);
@@ -91,16 +91,17 @@ namespace NewMem.Tests
 
             var preview = Data(h5.OrderPreview(new JObject { { "OrderCode", shopCode } }));
             Assert.Equal((100m, "上海市徐汇区肇嘉浜路1111号", "保湿面膜"), ((decimal)preview["OrderMoney"], (string)preview["ShopAddress"], (string)preview["Details"][0]["ProName"]));
-            Assert.Equal("未找到订单信息", Assert.Throws<MyException>(() => h5.OrderPreview(new JObject { { "OrderCode", "none" } })).Message);
+            var another = new H5(NewMember());
+            Assert.Equal("未找到订单信息", Assert.Throws<MyException>(() => another.OrderPreview(new JObject { { "OrderCode", shopCode } })).Message);
 
             string proofCode = "612" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
-            DALFactory<MemberOrderProof>.Instance.Insert(new MemberOrderProofInfo { CompanyCode = comCode, OrderCode = proofCode, OrderDate = DateTime.Now, OrderMoney = 298, DepositMoney = 100, ShopId = 101, ShopName = "人民广场店", UserNameAdded = "李娜", Details = "" });
+            DALFactory<MemberOrderProof>.Instance.Insert(new MemberOrderProofInfo { CompanyCode = comCode, MemberId = m.Id, OrderCode = proofCode, OrderDate = DateTime.Now, OrderMoney = 298, DepositMoney = 100, ShopId = 101, ShopName = "人民广场店", UserNameAdded = "李娜", Details = "" });
             var proof = Data(h5.OrderProof(new JObject { { "OrderCode", "[预售]" + proofCode }, { "Width", 400 }, { "Height", 120 } }));
             Assert.Equal("上海市黄浦区南京东路201号", (string)proof["ShopAddress"]);
             Assert.Empty((JArray)proof["Details"]);
             string barCode = (string)proof["BarCode"];
             Assert.Equal(proofCode, TestData.Decode(barCode));
-            Assert.Throws<MyException>(() => h5.OrderProof(new JObject { { "OrderCode", "none" } }));
+            Assert.Throws<MyException>(() => another.OrderProof(new JObject { { "OrderCode", proofCode } }));
 
             var shops = Data(h5.ShopList(new JObject { { "PageIndex", 2 }, { "PageSize", 1 } }));
             Assert.Equal((2, 2, "徐家汇店"), ((int)shops["TotalRows"], (int)shops["Data"].Single()["RowId"], (string)shops["Data"][0]["Name"]));
@@ -246,6 +247,7 @@ namespace NewMem.Tests
             // a bag of vouchers only (no services), listed first: its vouchers alone
             string uid3 = Buy(coupons, "");
 
+            Assert.Empty(Data(new H5(new MemberInfo { CompanyCode = comCode, OpenId = OpenId() }).MyRightsBag(new JObject()))["Data"]);
             var mine = Data(h5.MyRightsBag(new JObject { { "PageSize", 10 } }));
             Assert.Equal(3, (int)mine["TotalRows"]);
             Assert.Equal(new[] { "券礼包-10元代金券" }, mine["Data"].Single(b => (string)b["BagUid"] == uid3)["Vouchers"].Select(v => (string)v["VoucherName"]));

@@ -138,6 +138,10 @@ namespace NewMem.Tests
             var other = NewBag("次卡");
             other["Name"] = "尊享年卡Plus";
             Assert.Equal("会员特权已存在", Message(rights.RightsBagUpdate(Head, other)));
+            // another company's staff can neither change nor delete it
+            var stranger = new UserInfo { Id = 210, CompanyCode = TestData.NewPlatformCompany(), Real = "赵磊" };
+            Assert.Equal((int)StatusEnum.不存在, TestData.Status(rights.RightsBagUpdate(stranger, other)));
+            Assert.Equal((int)StatusEnum.不存在, TestData.Status(rights.RightsBagDelete(stranger, new JObject { { "Id", (int)other["Id"] } })));
             Assert.Equal(0, TestData.Status(rights.RightsBagDelete(Head, new JObject { { "Id", (int)other["Id"] } })));
             Assert.DoesNotContain(Platform("products"), p => (int)p["ProId"] == (int)other["ProId"]);
             Assert.Single(Bags());
@@ -302,12 +306,12 @@ namespace NewMem.Tests
             Assert.Equal("积分补录完不能为负", Message(adjust(-20)));
             Assert.Equal(0, TestData.Status(adjust(5)));
             Assert.Equal(0, TestData.Status(adjust(-3)));
+            Assert.Equal((int)StatusEnum.不存在, TestData.Status(rights.PointsAdjust(new UserInfo { CompanyCode = TestData.NewCompany() }, new JObject { { "Id", memberId }, { "Points", 1 } })));
             Assert.Equal(12m, DALFactory<NewMem.DAL.Member>.Instance.FindByPrimaryKey(memberId.ToString()).Points);
             var history = DALFactory<MemberConsumeHistory>.Instance.List(new SearchCondition().AddCondition("MemberId", memberId.ToString()).AddCondition("Source", "3").ConditionStr);
             Assert.Equal(new[] { 5m, -3m }, history.Select(h => h.Points));
             var msg = WaitFor(() => Platform("tmpMsgs"), m => m.Any(x => (int?)x["MemberId"] == memberId));
             Assert.Equal(-3, (int)msg.Single(x => (int?)x["MemberId"] == memberId)["Points"]);
-            Assert.Equal((int)StatusEnum.不存在, TestData.Status(rights.PointsAdjust(Head, new JObject { { "Id", 0 }, { "Points", 1 } })));
         }
 
         [Fact]

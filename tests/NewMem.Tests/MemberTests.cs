@@ -128,9 +128,29 @@ namespace NewMem.Tests
             Assert.Equal(b, (int)Data(member.MemberTagUsers(Platform, J("Id", (int)vip["Id"], "SystemType", 100)))["Data"].Single()["Id"]);
             Assert.Single((JArray)Data(member.MemberTagList(Platform, J("Tags", "IP2")))["Data"]);
 
-            Assert.Equal(0, TestData.Status(member.MemberTagDelete(J("Ids", vip["Id"] + "," + old["Id"]))));
+            Assert.Equal(0, TestData.Status(member.MemberTagDelete(comCode, J("Ids", vip["Id"] + "," + old["Id"]))));
             Assert.DoesNotContain(Tags(), t => (string)t["Name"] == "VIP2" || (string)t["Name"] == "Old");
             Assert.False(DALFactory<MemberUserTags>.Instance.Exist(Where("CompanyCode", comCode)));
+        }
+
+        [Fact]
+        public void AnotherCompanysTagsLevelsAndMembersAreLeftAlone()
+        {
+            string otherCode = TestData.NewCompany();
+            int stranger = Add(new MemberInfo { CompanyCode = otherCode, RealName = "Z" });
+            string tagId = DALFactory<MemberTag>.Instance.InsertRetIdentity(new MemberTagsInfo { CompanyCode = otherCode, Name = "Theirs", Color = "red" }).ToString();
+            DALFactory<MemberUserTags>.Instance.Insert(new MemberUserTagsInfo { CompanyCode = otherCode, MemberId = stranger, TagId = int.Parse(tagId), TagName = "Theirs" });
+            string levelId = DALFactory<MemberLevel>.Instance.InsertRetIdentity(new MemberLevelInfo { CompanyCode = otherCode, Name = "Theirs", Level = 1 }).ToString();
+            DALFactory<MemberUpdateHistory>.Instance.Insert(new MemberUpdateHistoryInfo { CompanyCode = otherCode, MemberId = stranger, UpdateContent = "Z" });
+
+            Assert.Equal((int)StatusEnum.不存在, TestData.Status(member.MemberTagUpdate(comCode, J("Id", tagId, "Name", "Mine", "Color", "blue"))));
+            Assert.Equal((int)StatusEnum.不存在, TestData.Status(member.MemberSetTagsById(Platform, J("Id", stranger.ToString(), "Tags", new JArray()))));
+            Assert.Equal(0, TestData.Status(member.MemberTagDelete(comCode, J("Ids", tagId))));
+            Assert.Equal("会员等级不存在或已删除", Assert.Throws<MyException>(() => member.MemberLevelDelete(comCode, J("Id", levelId))).Message);
+            Assert.Empty((JArray)Data(member.MemberInfo_UpdateHistory(comCode, J("Id", stranger.ToString())))["Data"]);
+            Assert.Equal("Theirs", DALFactory<MemberTag>.Instance.FindByPrimaryKey(tagId).Name);
+            Assert.True(DALFactory<MemberUserTags>.Instance.Exist(Where("MemberId", stranger.ToString())));
+            Assert.NotNull(DALFactory<MemberLevel>.Instance.FindByPrimaryKey(levelId));
         }
 
         [Fact]
@@ -176,7 +196,7 @@ namespace NewMem.Tests
             var changed = Find(ann);
             Assert.Equal(("Ann2", "13900000003", "V3", 0), (changed.RealName, changed.Phone, changed.VipCardNum, changed.LevelId));
 
-            var history = (JArray)Data(member.MemberInfo_UpdateHistory(J("Id", ann.ToString())))["Data"];
+            var history = (JArray)Data(member.MemberInfo_UpdateHistory(comCode, J("Id", ann.ToString())))["Data"];
             Assert.Equal(2, history.Count);
             Assert.Equal("手机号码由[13900000001]修改为[13900000003]；会员卡号由[V1]修改为[V3]；会员等级由[Gold]手动调整为[无]；", (string)history[0]["UpdateContent"]);
             Assert.Equal("手动添加成功，会员等级[Gold]", (string)history[1]["UpdateContent"]);
@@ -272,7 +292,7 @@ namespace NewMem.Tests
             var kf = Find(a);
             Assert.Equal((113, "刘洋", 102, "徐家汇店"), (kf.KFId, kf.KFName, kf.ShopId, kf.ShopName));
             Assert.Equal(0, Find(other).KFId);
-            var history = (JArray)Data(member.MemberInfo_UpdateHistory(J("Id", a.ToString())))["Data"];
+            var history = (JArray)Data(member.MemberInfo_UpdateHistory(comCode, J("Id", a.ToString())))["Data"];
             Assert.Equal("客服由李娜(111)变更为刘洋(113)", (string)history.Single()["UpdateContent"]);
 
             Config(1);
