@@ -27,7 +27,7 @@ namespace Stubs
         {
             var L = State.L;
 
-            // 1. a company of one's own, copied from a data-file company
+            // a company of one's own, copied from a data-file company
             app.MapPost("/erp/companies", async (HttpRequest req) =>
             {
                 var b = await H.Body(req);
@@ -48,7 +48,7 @@ namespace Stubs
                 }
             });
 
-            // 2. categories, each with the ids of all categories below it
+            // categories, each with the ids of all categories below it
             app.MapGet("/erp/categorys", (string companyCode) =>
             {
                 lock (L)
@@ -74,7 +74,7 @@ namespace Stubs
                 }
             });
 
-            // 3. branches: type 0 stores only, type 1 with the head office
+            // branches: type 0 stores only, type 1 with the head office
             app.MapGet("/erp/branchs", (string companyCode, int? type) =>
             {
                 lock (L)
@@ -86,7 +86,7 @@ namespace Stubs
                 }
             });
 
-            // 4. staff; those who have left only with withLeave=1
+            // staff; those who have left only with withLeave=1
             app.MapGet("/erp/users", (string companyCode, int? withLeave) =>
             {
                 lock (L)
@@ -98,7 +98,7 @@ namespace Stubs
                 }
             });
 
-            // 5-7. the official account behind a platform token / company
+            // the official account behind a platform token / company
             app.MapGet("/erp/accessToken", (string token) =>
             {
                 lock (L) { var c = State.ByToken(token); return c == null ? No("token无效") : Ok(c.AccessToken); }
@@ -117,7 +117,7 @@ namespace Stubs
                 lock (L) { var c = State.ByCode(companyCode); return c == null ? No(NoCompany) : Ok(c.AppId); }
             });
 
-            // 8-11. products
+            // products
             app.MapGet("/erp/products", (string companyCode) =>
             {
                 lock (L) { var c = State.ByCode(companyCode); return c == null ? No(NoCompany) : Ok(c.Products.DeepClone()); }
@@ -173,7 +173,7 @@ namespace Stubs
                 }
             });
 
-            // 12. order push: one order per (CompanyCode, OrderCode), a second push replaces it
+            // order push: one order per (CompanyCode, OrderCode), a second push replaces it
             app.MapPost("/erp/orders", async (HttpRequest req) =>
             {
                 if (await H.Body(req) is not JsonObject o) return No("订单格式错误");
@@ -190,7 +190,7 @@ namespace Stubs
             });
             app.MapGet("/erp/orders", (string companyCode) => OfCompany(State.Orders, companyCode));
 
-            // 13. template messages: recorded with an Id
+            // template messages: recorded with an Id
             app.MapPost("/erp/tmpMsgs", async (HttpRequest req) =>
             {
                 if (await H.Body(req) is not JsonObject o) return No("消息格式错误");
@@ -208,7 +208,7 @@ namespace Stubs
             });
             app.MapGet("/erp/tmpMsgs", (string companyCode) => OfCompany(State.TmpMsgs, companyCode));
 
-            // 14. pay: billing stand-in, the pay order stays unpaid
+            // pay: billing stand-in, the pay order stays unpaid
             app.MapPost("/erp/pay", async (HttpRequest req) =>
             {
                 var b = await H.Body(req);

@@ -11,7 +11,7 @@ namespace Stubs
         {
             var L = State.L;
 
-            // 23. SMS
+            // SMS
             app.MapPost("/sms/send", async (HttpRequest req) =>
             {
                 var b = await H.Body(req);
@@ -19,7 +19,7 @@ namespace Stubs
                 if (!Regex.IsMatch(H.S(o["Phone"]), @"^\d{11}$")) return H.Json(new JsonObject { ["ResponseID"] = 1, ["Message"] = "手机号错误" });
                 return H.Json(new JsonObject { ["ResponseID"] = 0, ["Message"] = "发送成功" });
             });
-            // 24. IM user token
+            // IM user token
             app.MapPost("/im/user/getToken.json", async (HttpRequest req) =>
             {
                 string key = req.Headers["App-Key"], secret = req.Headers["App-Secret"];

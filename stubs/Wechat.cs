@@ -27,7 +27,7 @@ namespace Stubs
         {
             var L = State.L;
 
-            // 15. access token of an official account
+            // access token of an official account
             app.MapGet("/wx/cgi-bin/token", (string grant_type, string appid, string secret) =>
             {
                 if (grant_type != "client_credential") return Err(40002, "invalid grant_type");
@@ -39,7 +39,7 @@ namespace Stubs
                 }
             });
 
-            // 16. jsapi ticket (behind the page signature)
+            // jsapi ticket (behind the page signature)
             app.MapGet("/wx/cgi-bin/ticket/getticket", (string access_token) =>
             {
                 lock (L)
@@ -50,7 +50,7 @@ namespace Stubs
                 }
             });
 
-            // 17. permanent material (image, voice, video, thumb)
+            // permanent material (image, voice, video, thumb)
             app.MapPost("/wx/cgi-bin/material/add_material", async (HttpRequest req, string access_token, string type) =>
             {
                 string code;
@@ -66,7 +66,7 @@ namespace Stubs
                 return H.Json(new JsonObject { ["media_id"] = mediaId, ["url"] = url });
             }).DisableAntiforgery();
 
-            // 18. image inside a news' content
+            // image inside a news' content
             app.MapPost("/wx/cgi-bin/media/uploadimg", async (HttpRequest req, string access_token) =>
             {
                 lock (L) if (State.ByAccessToken(access_token) == null) return BadToken();
@@ -75,7 +75,7 @@ namespace Stubs
                 return H.Json(new JsonObject { ["url"] = FileUrl(req, f) });
             }).DisableAntiforgery();
 
-            // 19. news material
+            // news material
             app.MapPost("/wx/cgi-bin/material/add_news", async (HttpRequest req, string access_token) =>
             {
                 var b = await H.Body(req);
@@ -91,7 +91,7 @@ namespace Stubs
                 }
             });
 
-            // 20. a material back: a news' articles, or an image's url
+            // a material back: a news' articles, or an image's url
             app.MapPost("/wx/cgi-bin/material/get_material", async (HttpRequest req, string access_token) =>
             {
                 var b = await H.Body(req);
@@ -113,7 +113,7 @@ namespace Stubs
                 }
             });
 
-            // 21. a card's content for a news
+            // a card's content for a news
             app.MapPost("/wx/card/mpnews/gethtml", async (HttpRequest req, string access_token) =>
             {
                 var b = await H.Body(req);
@@ -128,7 +128,7 @@ namespace Stubs
                 }
             });
 
-            // 22. mass send to a list of openids
+            // mass send to a list of openids
             app.MapPost("/wx/cgi-bin/message/mass/send", async (HttpRequest req, string access_token) =>
             {
                 var b = await H.Body(req);
