@@ -272,7 +272,7 @@ namespace NewMem.BLL
                         row++;
                     }
                 }
-                JArray page1 = (JArray)Commons.GetPagingInfo(result, page);
+                JArray page1 = Commons.GetPagingInfo(result, page);
                 JObject restj = JObject.Parse(JsonConvert.SerializeObject(page));
                 restj.SetProperty<JArray>("Data", page1);
                 resultMessage.Data = restj;
@@ -1343,8 +1343,6 @@ namespace NewMem.BLL
                     }
                 };
 
-                var strDetail = details;
-
                 var orderCode = Commons.CreateOrderCode((int)EnumTicketType.MemberCardBag);
 
                 MemberConsumeHistoryInfo consumeHistory = new MemberConsumeHistoryInfo
@@ -1352,7 +1350,7 @@ namespace NewMem.BLL
                     CompanyCode = mem.CompanyCode,
                     DateAdded = DateTime.Now,
                     DepositMoney = 0,
-                    Details = strDetail.ToString(),
+                    Details = details.ToString(),
                     Source = (int)OrderSourceEnum.AddFromYoudian,
                     Status = (int)EnumOrderStatus.FinishOrder,
                     Discount = 0,

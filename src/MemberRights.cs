@@ -941,7 +941,7 @@ namespace NewMem.BLL
                 {
                     return Commons.ShowMessage(StatusEnum.不存在);
                 }
-                if (model.Points + points < (decimal)0)
+                if (model.Points + points < 0)
                 {
                     return Commons.ShowMessage(StatusEnum.错误, "积分补录完不能为负");
                 }

@@ -43,8 +43,7 @@ namespace NewMem.BLL
                 resdata.SetProperty("Salers", allUsers);
 
                 res.Data = resdata;
-                var r= JsonConvert.SerializeObject(res);
-                return r;
+                return JsonConvert.SerializeObject(res);
             }
             catch (Exception ex)
             {

@@ -45,7 +45,7 @@ namespace NewMem.DAL
             if (kfIds == null || kfIds.Length == 0)
                 return new JArray();
             var paras = new List<object> { companyCode };
-            paras.AddRange(kfIds.Select(id => (object)id.ToString()));
+            paras.AddRange(kfIds.Select(id => id.ToString()));
             string sql = "SELECT `KFID`,COUNT(DISTINCT `MemberId`) AS `MemberCount` FROM ("
                 + "SELECT IF(`fromUserId` LIKE 'kf\\_%',`FromId`,`ToId`) AS `KFID`,IF(`fromUserId` LIKE 'kf\\_%',`ToId`,`FromId`) AS `MemberId` FROM `ImMsgRecord`"
                 + " WHERE `CompanyCode`=@p0 AND ((`fromUserId` LIKE 'kf\\_%' AND `toUserId` LIKE 'wx\\_%') OR (`fromUserId` LIKE 'wx\\_%' AND `toUserId` LIKE 'kf\\_%'))) t"
