@@ -205,20 +205,20 @@ namespace NewMem.BLL
         public virtual JArray GetNextAndPre(int id, SearchCondition condition)
         {
             var result = baseDal.GetNextAndPre(id, condition);
-            var code = "";
             var preCode = "";
+            var nextCode = "";
             // FirstOrDefault picks the first match in the order the data layer returns it, not
             // necessarily the nearest Id, so the row order from GetNextAndPre decides which
             // neighbour is used.
             var pre = result.FirstOrDefault(ld => ld.Value<int>("Id") < id) as JObject;
             if (pre != null)
-                code = pre.GetValueExt("Code");
+                preCode = pre.GetValueExt("Code");
             var next = result.FirstOrDefault(ld => ld.Value<int>("Id") > id) as JObject;
             if (next != null)
-                preCode = next.GetValueExt("Code");
+                nextCode = next.GetValueExt("Code");
 
             // With no neighbours on either side the result is two empty strings.
-            return new JArray() { code, preCode };
+            return new JArray() { preCode, nextCode };
         }
 
         public JArray GroupList(string fields, List<GroupInfo> lstGroup, string condition, SqlTransaction tran = null)

@@ -681,10 +681,10 @@ namespace NewMem.BLL
             s1.AddCondition("CateId", pointR.CateId.ToString(), OperateType.等于);
             s1.AddCondition("Id", pointR.Id.ToString(), OperateType.不等于);
             s1.AddCondition("CompanyCode", comCode, OperateType.等于);
-            var connection = DALFactory<NewMem.DAL.MemberPointRule>.Instance.CreateTransaction();
+            var trans = DALFactory<NewMem.DAL.MemberPointRule>.Instance.CreateTransaction();
             try
             {
-                if (DALFactory<NewMem.DAL.MemberPointRule>.Instance.Exist(s1.ConditionStr,connection))
+                if (DALFactory<NewMem.DAL.MemberPointRule>.Instance.Exist(s1.ConditionStr,trans))
                 {
                     return Commons.ShowMessage(StatusEnum.查询条件错误, "[" + (pointR.CateName == "" ? "全品类" : pointR.CateName) + "]分类 积分规则不能重复.");
                 }
@@ -694,20 +694,20 @@ namespace NewMem.BLL
                     searchCateIds = GetChildCategory(comCode, pointR.CateId);
                 }
                 pointR.Cates = searchCateIds;
-                DALFactory<NewMem.DAL.MemberPointRule>.Instance.Update(pointR,connection);
-                connection.Commit();
+                DALFactory<NewMem.DAL.MemberPointRule>.Instance.Update(pointR,trans);
+                trans.Commit();
                 return Commons.ShowMessage(StatusEnum.成功);
 
             }
             catch (Exception ex)
             {
-                connection.Rollback();
+                trans.Rollback();
                 Log.Error(this.GetType(), $"积分规则修改失败,para={jsonPara.ToString()}msg={ex.Message}");
                 throw;
             }
             finally
             {
-                connection.Dispose();
+                trans.Dispose();
             }
         }
 
@@ -2321,10 +2321,10 @@ namespace NewMem.BLL
             SearchCondition s = new SearchCondition();
             s.AddCondition("MemberId", id, OperateType.等于);
             s.AddCondition("CompanyCode", comCode, OperateType.等于);
-            List<MemberUpdateHistoryInfo> memberSourceList = DALFactory<NewMem.DAL.MemberUpdateHistory>.Instance.List(s.ConditionStr, pageInfo);
-            if (memberSourceList.Count > 0)
+            List<MemberUpdateHistoryInfo> historyList = DALFactory<NewMem.DAL.MemberUpdateHistory>.Instance.List(s.ConditionStr, pageInfo);
+            if (historyList.Count > 0)
             {
-                dataArray = JArray.Parse(JsonConvert.SerializeObject(memberSourceList));
+                dataArray = JArray.Parse(JsonConvert.SerializeObject(historyList));
             }
             JObject pageJobject = JObject.Parse(JsonConvert.SerializeObject(pageInfo));
             pageJobject.SetProperty("Data", dataArray);
@@ -2445,7 +2445,7 @@ namespace NewMem.BLL
             var s = new SearchCondition();
             s.AddCondition("Id", memberId.ToString(), OperateType.等于);            
             var upInfo = new JObject { { "ServicePoints", servicePoint } }.ToString();
-            var connection = DALFactory<NewMem.DAL.Member>.Instance.CreateTransaction();
+            var trans = DALFactory<NewMem.DAL.Member>.Instance.CreateTransaction();
             try
             {
                 if (accessControl == 1)
@@ -2454,20 +2454,20 @@ namespace NewMem.BLL
                     s2.AddCondition("MemberId", memberId.ToString());
                     s2.AddCondition("CompanyCode", member.CompanyCode);
                     s2.AddCondition("ShopId", userInfo.BranchId.ToString());
-                    DALFactory<NewMem.DAL.MemberInShopDetail>.Instance.UpdateFieldAddValue(upInfo, s2.ConditionStr, connection);
+                    DALFactory<NewMem.DAL.MemberInShopDetail>.Instance.UpdateFieldAddValue(upInfo, s2.ConditionStr, trans);
                 }
-                DALFactory<NewMem.DAL.MemberConsumeHistory>.Instance.Insert(detailInfo, connection);
-                DALFactory<NewMem.DAL.Member>.Instance.UpdateFieldAddValue(upInfo, s.ConditionStr, connection);
-                connection.Commit();
+                DALFactory<NewMem.DAL.MemberConsumeHistory>.Instance.Insert(detailInfo, trans);
+                DALFactory<NewMem.DAL.Member>.Instance.UpdateFieldAddValue(upInfo, s.ConditionStr, trans);
+                trans.Commit();
             }
             catch (Exception ex)
             {
-                connection.Rollback();
+                trans.Rollback();
                 Log.Error(this.GetType(), $"会员添加服务积分失败，积分={JsonConvert.SerializeObject(detailInfo)}， 异常信息={ex.ToString()}");
             }
             finally
             {
-                connection.Dispose();
+                trans.Dispose();
             }
         }
         #endregion

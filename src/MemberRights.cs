@@ -58,7 +58,7 @@ namespace NewMem.BLL
                         ValidDate = jsonPara.GetValueExt<int>("ValidDate", 0),
                         IsVisible = jsonPara.GetValueExt<int>("IsVisible", 1),
                     };
-                    string exchangeCode = DALFactory<MemberRightsBag>.Instance.InsertRetIdentity(modelFind).ToString();
+                    string bagId = DALFactory<MemberRightsBag>.Instance.InsertRetIdentity(modelFind).ToString();
                     JArray vouchersNew = new JArray();
                     if(vouchers.Count > 0)
                     {
@@ -67,7 +67,7 @@ namespace NewMem.BLL
                             MemberVouchersInfo modelVoucherFind = new MemberVouchersInfo()
                             {
                                 DateAdded = DateTime.Now,
-                                BagId = int.Parse(exchangeCode),
+                                BagId = int.Parse(bagId),
                                 BagName = name,
                                 FaceValue = item.GetValueExt<int>("FaceValue", 0),
                                 CateId = item.GetValueExt<int>("CateId", 0),
@@ -83,7 +83,7 @@ namespace NewMem.BLL
                     }
                     JObject json = new JObject {
                         { "Vouchers",vouchersNew.ToString() },
-                        { "Id",exchangeCode }, 
+                        { "Id",bagId }, 
                         { "ProId",proId }
                     };
                     DALFactory<MemberRightsBag>.Instance.Update(json.ToString());
@@ -106,13 +106,13 @@ namespace NewMem.BLL
         public string RightsBagUpdate(UserInfo userInfo, JObject jsonPara)
         {
             ResultMessage result = new ResultMessage();
-            int exchangeCode = jsonPara.GetValueExt<int>("Id", 0);
+            int bagId = jsonPara.GetValueExt<int>("Id", 0);
             var name = jsonPara.GetValueExt("Name", "");
             JArray vouchers = jsonPara.GetValueExt<JArray>("Vouchers", new JArray());//会员代金券
             SearchCondition condition = new SearchCondition();
             condition.AddCondition("CompanyCode", userInfo.CompanyCode, OperateType.等于);
             condition.AddCondition("Name", name, OperateType.等于);
-            condition.AddCondition("Id", exchangeCode.ToString(), OperateType.不等于);
+            condition.AddCondition("Id", bagId.ToString(), OperateType.不等于);
 
             if (DALFactory<MemberRightsBag>.Instance.Exist(condition.ConditionStr))
             {
@@ -120,7 +120,7 @@ namespace NewMem.BLL
             }
             else
             {
-                var oldRight = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(exchangeCode.ToString());
+                var oldRight = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(bagId.ToString());
                 if (oldRight == null || oldRight.CompanyCode != userInfo.CompanyCode)
                 {
                     return Commons.ShowMessage(StatusEnum.不存在);
@@ -128,7 +128,7 @@ namespace NewMem.BLL
                 try
                 {
                     condition = new SearchCondition();
-                    condition.AddCondition("BagId", exchangeCode.ToString(), OperateType.等于);
+                    condition.AddCondition("BagId", bagId.ToString(), OperateType.等于);
                     MemberUserRightsBagsInfo userRight = DALFactory<MemberUserRightsBags>.Instance.FindByCondition(condition.ConditionStr, null, false);
                     if (userRight != null)
                     {
@@ -164,7 +164,7 @@ namespace NewMem.BLL
                             MemberVouchersInfo modelVoucherFind = new MemberVouchersInfo()
                             {
                                 DateAdded = DateTime.Now,
-                                BagId = exchangeCode,
+                                BagId = bagId,
                                 BagName = name,
                                 FaceValue = item.GetValueExt<int>("FaceValue", 0),
                                 CateId = item.GetValueExt<int>("CateId", 0),
@@ -179,7 +179,7 @@ namespace NewMem.BLL
                         }
                         JObject json = new JObject {
                             { "Vouchers",vouchersNew.ToString() },
-                            { "Id",exchangeCode }
+                            { "Id",bagId }
                         };
                         DALFactory<MemberRightsBag>.Instance.Update(json.ToString());
                     }
@@ -205,18 +205,18 @@ namespace NewMem.BLL
         public string RightsBagDelete(UserInfo userInfo, JObject jsonPara)
         {
             ResultMessage result = new ResultMessage();
-            int exchangeCode = jsonPara.GetValueExt<int>("Id", 0);
+            int bagId = jsonPara.GetValueExt<int>("Id", 0);
             try
             {
                 SearchCondition condition = new SearchCondition();
-                condition.AddCondition("BagId", exchangeCode.ToString(), OperateType.等于);
+                condition.AddCondition("BagId", bagId.ToString(), OperateType.等于);
                 MemberUserRightsBagsInfo model = DALFactory<MemberUserRightsBags>.Instance.FindByCondition(condition.ConditionStr, null, false);
                 if (model != null)
                 {
                     return Commons.ShowMessage(StatusEnum.错误, "会员特权已正常出售，无法删除");
                 }
 
-                var rigthBag = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(exchangeCode.ToString());
+                var rigthBag = DALFactory<MemberRightsBag>.Instance.FindByPrimaryKey(bagId.ToString());
                 if (rigthBag == null || rigthBag.CompanyCode != userInfo.CompanyCode)
                 {
                     return Commons.ShowMessage(StatusEnum.不存在);
@@ -228,7 +228,7 @@ namespace NewMem.BLL
                     return Commons.ShowMessage(StatusEnum.错误, "该会员特权在ERP有业务运行，无法删除");
                 }
 
-                DALFactory<MemberRightsBag>.Instance.Delete(exchangeCode.ToString());
+                DALFactory<MemberRightsBag>.Instance.Delete(bagId.ToString());
                 DALFactory<MemberVouchers>.Instance.DeleteByCondition(condition.ConditionStr);
                 return JsonConvert.SerializeObject(result);
             }
