@@ -309,7 +309,7 @@ namespace NewMem.BLL
                 SearchCondition c = new SearchCondition();
              
                 c.AddCondition("MemberId", _memberInfo.Id.ToString(), OperateType.Equal);
-                c.AddCondition("Status", "2", OperateType.Equal);
+                c.AddCondition("Status", ((int)EnumOrderStatus.FinishOrder).ToString(), OperateType.Equal);
                 c.AddCondition("Source", "3", OperateType.NotEqual);
                 
                 List<MemberConsumeHistoryInfo> pList = DALFactory<MemberConsumeHistory>.Instance.List(c.ConditionStr,page);

@@ -1262,7 +1262,7 @@ namespace NewMem.BLL
                     Phone = phone,
                     BirthDay = jsonPara.GetValueExt("BirthDay", "", throwEx: true),
                     Gender = jsonPara.GetValueExt<int>("Gender", 0),
-                    Status = 1,
+                    Status = (int)MemberStatusEnum.Enable,
                     CompanyCode = userInfo.CompanyCode,
                     UserIdAdded = userInfo.Id,
                     UserNameAdded = userInfo.Real,
@@ -1759,7 +1759,7 @@ namespace NewMem.BLL
                     }
                     user.Remark = dr["会员备注"].ToString();
                 }
-                user.Status = 1;
+                user.Status = (int)MemberStatusEnum.Enable;
                 user.Source = 4;
                 user.LevelId = 0;
                 user.CompanyCode = userInfo.CompanyCode;
@@ -2220,7 +2220,7 @@ namespace NewMem.BLL
             SearchCondition s = new SearchCondition();
             s.AddCondition("CompanyCode", userInfo.CompanyCode, OperateType.等于);
             s.AddCondition("MemberId", id.ToString(), OperateType.等于);
-            s.AddCondition("Status", "2", OperateType.等于);
+            s.AddCondition("Status", ((int)EnumOrderStatus.FinishOrder).ToString(), OperateType.等于);
             s.AddCondition("Source", "3", OperateType.不等于);
             if (shopId > 0)
             {
@@ -2275,7 +2275,7 @@ namespace NewMem.BLL
             SearchCondition s = new SearchCondition();
             s.AddCondition("CompanyCode", userInfo.CompanyCode, OperateType.等于);
             s.AddCondition("MemberId", id.ToString(), OperateType.等于);
-            s.AddCondition("Status", "2", OperateType.等于);
+            s.AddCondition("Status", ((int)EnumOrderStatus.FinishOrder).ToString(), OperateType.等于);
             s.AddCondition("(Points+ServicePoints)", "0", OperateType.不等于);
             if (shopId > 0)
             {
@@ -2440,7 +2440,7 @@ namespace NewMem.BLL
                 UserIdAdded = userInfo.Id,
                 UserNameAdded = userInfo.Real,
                 Source=7,
-                Status=2
+                Status = (int)EnumOrderStatus.FinishOrder
             };
             var s = new SearchCondition();
             s.AddCondition("Id", memberId.ToString(), OperateType.等于);            

@@ -479,7 +479,7 @@ namespace NewMem.BLL
                                 SearchCondition condition1 = new SearchCondition();
                                 condition1.AddCondition("MemberId", memberId.ToString(), OperateType.等于);
                                 condition1.AddCondition("VoucherId", vouch.GetValueExt<string>("VoucherId", null), OperateType.等于);
-                                condition1.AddCondition("Status", "3", OperateType.不等于);
+                                condition1.AddCondition("Status", ((int)VouchersEnum.Used).ToString(), OperateType.不等于);
                                 if (!string.IsNullOrEmpty(sourceOrder))
                                 {
                                     condition1.AddCondition("SourceOrder", sourceOrder, OperateType.等于);
@@ -582,7 +582,7 @@ namespace NewMem.BLL
                 SearchCondition condition = new SearchCondition();
                 condition.AddCondition("MemberId", id.ToString(), OperateType.等于);
                 condition.AddCondition("VoucherId", voucherId.ToString(), OperateType.等于);
-                condition.AddCondition("Status", "3", OperateType.等于);//3为已核销
+                condition.AddCondition("Status", ((int)VouchersEnum.Used).ToString(), OperateType.等于);
                 if (!string.IsNullOrEmpty(bagUid))
                 {
                     condition.AddCondition("BagUid", bagUid, OperateType.等于);
@@ -895,7 +895,7 @@ namespace NewMem.BLL
             SearchCondition condition = new SearchCondition();
             condition.AddCondition("MemberId", id, OperateType.等于);
             condition.AddCondition("OrderCode", orderCode, OperateType.等于);
-            condition.AddCondition("Status", "2", OperateType.等于);
+            condition.AddCondition("Status", ((int)EnumOrderStatus.FinishOrder).ToString(), OperateType.等于);
             var memberHis = DALFactory<MemberConsumeHistory>.Instance.FindByCondition(condition.ConditionStr, null, false);
             if (memberHis == null)
             {
@@ -966,7 +966,7 @@ namespace NewMem.BLL
                     DepositMoney = 0,
                     Details = userInfo.Real + " 手工补录" + extraOrderDesc,
                     Source = 3,
-                    Status = 2,
+                    Status = (int)EnumOrderStatus.FinishOrder,
                     Discount = 0,
                     MemberId = id,
                     OrderCode = "",
