@@ -2319,7 +2319,7 @@ namespace NewMem.BLL
             int pageSize = jsonPara.GetValueExt<int>("PageSize", 10);
             PageInfo pageInfo = new PageInfo() { PageIndex = pageIndex, PageSize = pageSize };
             SearchCondition s = new SearchCondition();
-            s.AddCondition("MemberId", id, OperateType.等于);
+            s.AddCondition("MemberId", id.ToString(), OperateType.等于);
             s.AddCondition("CompanyCode", comCode, OperateType.等于);
             List<MemberUpdateHistoryInfo> historyList = DALFactory<NewMem.DAL.MemberUpdateHistory>.Instance.List(s.ConditionStr, pageInfo);
             if (historyList.Count > 0)

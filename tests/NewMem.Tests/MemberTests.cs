@@ -357,7 +357,7 @@ namespace NewMem.Tests
         }
 
         [Fact]
-        public void ZChatHistoryWithTheServiceStaff()
+        public void ChatHistoryWithTheServiceStaff()
         {
             int id = Add(new MemberInfo { RealName = "Ann", KFId = 111, KFName = "李娜" });
             int noKf = Add(new MemberInfo { RealName = "Bob" });
